@@ -1519,6 +1519,16 @@ namespace LanreLio
                 d3dDevice = null;
                 return false;
             }
+            bindStages();
+            return true;
+        }
+
+        /// <summary>
+        /// Binds the viewport, shaders, layout, constant buffers, sampler and blend state to the
+        /// device's stages.
+        /// </summary>
+        static void bindStages()
+        {
             d3dDevice.Rasterizer.SetViewports(GUI.rvp);
             d3dDevice.InputAssembler.InputLayout = il;
             d3dDevice.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
@@ -1528,7 +1538,6 @@ namespace LanreLio
             d3dDevice.PixelShader.Set(ps);
             d3dDevice.PixelShader.SetSampler(0, ssNorm);
             d3dDevice.OutputMerger.SetBlendState(bsRef, rc0, -1);
-            return true;
         }
 
         public static bool resizeResources()
@@ -1971,10 +1980,9 @@ namespace LanreLio
             for (int dlI = 0; dlI < activeDrawList.Count; dlI++)
             {
                 GUIDrawListItem dli = activeDrawList[dlI];
-                // The primitive types are taken to be a contiguous range in DrawListType, from
-                // DLT_PRIMITIVE_CLEAR to DLT_POLYGON; reordering the enum changes which items take
-                // this path.
-                if (dli.t >= GUIDrawListItem.DrawListType.DLT_PRIMITIVE_CLEAR && dli.t <= GUIDrawListItem.DrawListType.DLT_POLYGON)
+                // The primitive types are the range DLT_PRIMITIVE_CLEAR to DLT_POLYGON, and
+                // DLT_LINE and DLT_POLYLINE.
+                if ((dli.t >= GUIDrawListItem.DrawListType.DLT_PRIMITIVE_CLEAR && dli.t <= GUIDrawListItem.DrawListType.DLT_POLYGON) || dli.t == GUIDrawListItem.DrawListType.DLT_LINE || dli.t == GUIDrawListItem.DrawListType.DLT_POLYLINE)
                 {
                     drawPrimitive(dli);
                     continue;

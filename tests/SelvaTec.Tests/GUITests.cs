@@ -1,0 +1,42 @@
+using System.Windows.Forms;
+using LanreLio;
+using SelteTec;
+using Xunit;
+
+public class GUITests
+{
+    static void call(string module, string name, params object[] args)
+    {
+        Statement.sp = 100;
+        for (int i = 0; i < args.Length; i++)
+            Statement.stack[101 + i].setAny(args[i]);
+        Assert.True(Statement.callBIHandler(module, name));
+    }
+
+    static unsafe uint pixel(int x, int y)
+    {
+        var dr = GUI.pPrimitiveBuffer.Map(0, SharpDX.Direct3D10.MapMode.WriteDiscard, SharpDX.Direct3D10.MapFlags.None);
+        uint p = ((uint*)dr.DataPointer.ToPointer())[((y * dr.Pitch) >> 2) + x];
+        GUI.pPrimitiveBuffer.Unmap(0);
+        return p;
+    }
+
+    [Fact]
+    public void QueuedFrameDrawsIntoThePrimitiveLayer()
+    {
+        using (Form form = new Form { ClientSize = new System.Drawing.Size(320, 240) })
+        {
+            Assert.True(GUI.initGUIFuncs(form));
+            call("GUI", "startDrawing", (object)null);
+            call("GUI", "drawClear", 0);
+            call("GUI", "drawFillRect", 10, 20, 5, 4, 0xFF0000);
+            call("GUI", "drawLine", 50, 60, 70, 60, 0x00FF00);
+            call("GUI", "endDrawing", 1);
+            GUI.processDrawing();
+            Assert.Equal(0xFF0000FFu, pixel(12, 22)); // red in ABGR
+            Assert.Equal(0u, pixel(15, 22));
+            Assert.Equal(0xFF00FF00u, pixel(60, 60));
+            GUI.shutDown();
+        }
+    }
+}
