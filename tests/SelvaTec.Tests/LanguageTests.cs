@@ -1,0 +1,156 @@
+using Xunit;
+
+public class LanguageTests
+{
+    [Fact]
+    public void ArithmeticLoopsSwitchAndDefaults()
+    {
+        string output = Script.run(@"
+count = 0
+
+def fact(n):
+    if n <= 1:
+        return 1
+    return n * fact(n - 1)
+
+def greet(who, punct=""!"", times=2):
+    return (who + punct) * times
+
+def kind(x):
+    switch x:
+        case 1, 2:
+            return ""small""
+        case 3:
+            return ""three""
+        default:
+            return ""big""
+
+def main():
+    global count
+    total = 0
+    i = 0
+    while i < 10:
+        i += 1
+        if i % 2 == 0:
+            continue
+        if i > 7:
+            break
+        total += i
+    print(total, fact(10), 7 // 2, 7 / 2, -7 // 2, -7 % 3, 2 ** 10)
+    print(1.5 * 2.25, 10 - 0.5, ""ab"" + ""cd"", ""xy"" * 3)
+    for k in range(1, 7, 2):
+        count += k
+    print(count, greet(""hi""), greet(""yo"", ""?"", 1), kind(2), kind(3), kind(9))
+");
+        Assert.Equal("16 3628800 3 3.5 -4 2 1024\n3.375 9.5 abcd xyxyxy\n9 hi!hi! yo? small three big\n", output);
+    }
+
+    [Fact]
+    public void StrListAndDictMethods()
+    {
+        string output = Script.run(@"
+def main():
+    s = ""  Hello World  "".strip()
+    print(s[0], s[-1], s[1:5], s[::-2], len(s), s.lower(), s.upper(), s.find(""World""), s.count(""o""))
+    print(""-"".join(s.split("" "")), s.replace(""l"", ""L"", 2), s.startswith(""He""), s.isdigit())
+    l = [3, 1, 2]
+    l.append(5)
+    l.insert(0, 9)
+    l.sort()
+    l.remove(9)
+    print(len(l), l[0], l[-1], l.index(5), l.count(2), 2 in l, 9 in l)
+    d = {""a"": 1, ""b"": 2}
+    d[""c""] = 3
+    d.update({""e"": 5})
+    print(d[""c""], len(d), d.get(""z"", 0), d.has_key(""e""), len(d.keys()))
+");
+        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0\n4 1 5 3 1 1 0\n3 4 0 1 4\n", output);
+    }
+
+    [Fact]
+    public void FileWrittenReadBackAndSeeked()
+    {
+        string path = System.IO.Path.Combine(Script.dir, "out.txt").Replace("\\", "/");
+        string output = Script.run(@"
+def main():
+    f = open(""" + path + @""", ""w+"")
+    f.write(""hello file\n"")
+    f.seek(0, 0)
+    print(f.read(5), f.tell())
+    f.seek(-5, 2)
+    print(f.read())
+    f.close()
+    g = open(""" + path + @""")
+    print(g.read(3))
+    g.close()
+");
+        Assert.Equal("hello 5\nfile\n\nhel\n", output);
+    }
+
+    [Fact]
+    public void MathOsAndStructModules()
+    {
+        string output = Script.run(@"
+import math
+import os
+import struct
+
+def main():
+    print(math.sqrt(2.25), math.floor(2.7), math.log(8, 2), math.factorial(5), math.atan2(0, 1))
+    print(os.path.join(""a"", ""b""), os.path.basename(""x/y.txt""), os.path.split(""x/y.txt"")[0])
+    print(os.path.isdir(os.getcwd()), os.getenv(""SELVATEC_UNSET"", ""dflt""))
+    s = struct.packItems(""<hI"", [258, 65536])
+    print(len(s), struct.calcsize(""<hI""), struct.unpack(""<hI"", s)[1])
+");
+        Assert.Equal("1.5 2 3 120 0\na/b y.txt x\n1 dflt\n6 6 65536\n", output.Replace('\\', '/'));
+    }
+
+    [Fact]
+    public void SysExitEndsWithItsCode()
+    {
+        string output;
+        int code = Script.run("import sys\n\ndef main():\n    print(\"bye\")\n    sys.exit(3)\n    print(\"not reached\")\n", out output);
+        Assert.Equal(3, code);
+        Assert.Equal("bye\n", output);
+    }
+
+    [Fact]
+    public void SyntaxErrorReportsFileLineAndMessage()
+    {
+        string output;
+        int code = Script.run("def main():\n    x = 1\n    y = (x +\n", out output);
+        Assert.Equal(1, code);
+        Assert.EndsWith("main.pd, line 3: Mismatched enclosure symbols\n", output);
+        Script.run("def main()\n    pass\n", out output);
+        Assert.EndsWith("main.pd, line 1: Statement syntax error\n", output);
+    }
+
+    [Fact]
+    public void IndexPastTheEndStopsTheScript()
+    {
+        string output;
+        int code = Script.run("def main():\n    l = [1, 2]\n    print(\"before\")\n    print(l[2])\n    print(\"after\")\n", out output);
+        Assert.Equal(1, code);
+        Assert.Equal("before\n" + System.IO.Path.Combine(Script.dir, "main.pd") + ", line 4: Index out of range\n", output);
+    }
+
+    [Fact]
+    public void TopLevelHoldsDeclarationsOnly()
+    {
+        string output;
+        Assert.Equal(1, Script.run("x = [1]\n\ndef main():\n    pass\n", out output));
+        Assert.EndsWith("line 1: Assignment not allowed outside function body\n", output);
+        Script.run("print(1)\n", out output);
+        Assert.EndsWith("line 1: Statement invalid outside function definition\n", output);
+        Script.run("def main():\n    break\n", out output);
+        Assert.EndsWith("line 2: No valid control block for break statement\n", output);
+    }
+
+    [Fact]
+    public void CallsCheckTheirArgumentCount()
+    {
+        string output;
+        Assert.Equal(1, Script.run("def f(a, b=2):\n    return a + b\n\ndef main():\n    print(f(1), f(1, 5))\n    f()\n", out output));
+        Assert.EndsWith("3 6\n" + System.IO.Path.Combine(Script.dir, "main.pd") + ", line 6: Incorrect number of function arguments\n", output);
+    }
+}
