@@ -421,9 +421,11 @@ namespace SelteTec
                 case Op.SLICE: top -= 3; slice(stack[top - 1], stack[top], stack[top + 1], stack[top + 2]); break;
                 case Op.CALL:
                     {
-                        int fid = code[pc++];
+                        FuncDef fd = FuncDef.funcDefs[code[pc++]];
                         n = code[pc++];
-                        callFunc(FuncDef.funcDefs[fid], n, top - n, false);
+                        if (fd.paramCount > 0 && (fd.paramFlags[0] & (int)FuncDef.ParamFlags.PF_THIS) != 0)
+                            checkSelf(fd.classID, n > 0 ? stack[top - n].asInst() : null);
+                        callFunc(fd, n, top - n, false);
                     }
                     break;
                 case Op.CALLM:
@@ -544,6 +546,19 @@ namespace SelteTec
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// A method called through its class name, Base.method(self, ...), needs an instance of
+        /// that class or of a class derived from it.
+        /// </summary>
+        static void checkSelf(int classID, PDInst self)
+        {
+            if (self == null)
+                throw new VMError(276);
+            for (ClassDef cd = self.cd; cd.classID != classID; cd = ClassDef.classDefs[cd.derivedClassID])
+                if (cd.derivedClassID == 0)
+                    throw new VMError(277);
         }
 
         static PDInst member(Register r, int tok, out int idx)
