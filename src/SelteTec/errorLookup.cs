@@ -107,6 +107,7 @@ namespace SelteTec
 			,KW.Keywords.K_TYPEERROR
 			,KW.Keywords.K_SYNTAXERROR
 			,KW.Keywords.K_TYPEERROR
+			,KW.Keywords.K_TYPEERROR
 			,KW.Keywords.K_INDEXERROR
 			,KW.Keywords.K_TYPEERROR
 			,KW.Keywords.K_KEYERROR
@@ -120,7 +121,6 @@ namespace SelteTec
 			,KW.Keywords.K_CLASSERROR
 			,KW.Keywords.K_FUNCTIONERROR
 			,KW.Keywords.K_FUNCTIONERROR
-			,KW.Keywords.K_SYNTAXERROR
 			,KW.Keywords.K_SYNTAXERROR
 			,KW.Keywords.K_EXCEPTION
 			,KW.Keywords.K_UNCATCHABLEEXCEPTION
