@@ -31,6 +31,22 @@ namespace SelteTec
             }
         }
 
+        /// <summary>
+        /// s as a JSON string literal, in ASCII.
+        /// </summary>
+        public static string quote(string s)
+        {
+            StringBuilder sb = new StringBuilder("\"");
+            foreach (char c in s)
+                if (c == '"' || c == '\\')
+                    sb.Append('\\').Append(c);
+                else if (c < ' ' || c > '~')
+                    sb.AppendFormat("\\u{0:x4}", (int)c);
+                else
+                    sb.Append(c);
+            return sb.Append('"').ToString();
+        }
+
         void skipWS()
         {
             while (pos < src.Length && char.IsWhiteSpace(src[pos]))

@@ -165,6 +165,53 @@ namespace SelteTec
         }
 
         /// <summary>
+        /// The compiled program as JSON: the token strings, the code, the function and class
+        /// definitions (with the globals' initial values in class 0) and the id of main().
+        /// </summary>
+        public static string save(int mainFid)
+        {
+            List<string> parts = new List<string>();
+            foreach (string s in KW.strings)
+                parts.Add(JSON.quote(s));
+            StringBuilder sb = new StringBuilder("{\"main\":" + mainFid + ",\n\"strings\":[" + String.Join(",", parts) + "],\n\"code\":[" + String.Join(",", code) + "],\n\"funcs\":[");
+            parts.Clear();
+            foreach (FuncDef f in FuncDef.funcDefs)
+                parts.Add(f.serialize());
+            sb.Append(String.Join(",\n", parts)).Append("],\n\"classes\":[");
+            parts.Clear();
+            foreach (ClassDef c in ClassDef.classDefs)
+                parts.Add(c.serialize());
+            return sb.Append(String.Join(",\n", parts)).Append("]}\n").ToString();
+        }
+
+        /// <summary>
+        /// Reads a program that save() wrote and returns the id of its main(), or -1 when the text
+        /// is not such a program.
+        /// </summary>
+        public static int load(string text)
+        {
+            PDDict d = JSON.parseJSON(text) as PDDict;
+            if (d == null || !d.d.ContainsKey("code"))
+                return -1;
+            List<string> strings = new List<string>();
+            foreach (object s in (d.d["strings"] as PDList).l)
+                strings.Add((string)s);
+            KW.reset(strings);
+            code.Clear();
+            foreach (object i in (d.d["code"] as PDList).l)
+                code.Add((int)i);
+            FuncDef.funcDefs.Clear();
+            foreach (object f in (d.d["funcs"] as PDList).l)
+                FuncDef.funcDefs.Add(new FuncDef(f as PDDict));
+            FuncDef.nextFunc = FuncDef.funcDefs.Count;
+            ClassDef.classDefs.Clear();
+            foreach (object c in (d.d["classes"] as PDList).l)
+                ClassDef.classDefs.Add(new ClassDef(c as PDDict));
+            ClassDef.nextClass = ClassDef.classDefs.Count;
+            return d.getInt("main", -1);
+        }
+
+        /// <summary>
         /// Starts the script function fid with no arguments; run() then executes it.
         /// </summary>
         public static void start(int fid)

@@ -224,7 +224,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 
-			rString += " \"staticMemberVarNames\":[ ";
+			rString += ", \"staticMemberVarNames\":[ ";
 			for( i=0; i<staticMemberVarNames.Count; i++ ){
 				initString = String.Format( "{0},",
 				staticMemberVarNames[i] );
@@ -232,7 +232,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 
-			rString += " \"staticMemberVarTypes\":[ ";
+			rString += ", \"staticMemberVarTypes\":[ ";
 			for( i=0; i<staticMemberVarTypes.Count; i++ ){
 				initString = String.Format( "{0},",
 				staticMemberVarTypes[i] );
@@ -240,7 +240,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 			
-			rString += " \"staticMemberDefaultValues\":[ ";
+			rString += ", \"staticMemberDefaultValues\":[ ";
 			for( i=0; i<staticMemberDefaultValues.Count; i++ ){
 				initString = String.Format( "{0},",
 				staticMemberDefaultValues[i] );

@@ -241,7 +241,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 
-			rString += " \"paramFlags\":[ ";
+			rString += ", \"paramFlags\":[ ";
 			for( i=0; i<paramFlags.Count; i++ ){
 				initString = String.Format( "{0},",
 				paramFlags[i] );
@@ -249,7 +249,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 
-			rString += " \"localNames\":[ ";
+			rString += ", \"localNames\":[ ";
 			for( i=0; i<localNames.Count; i++ ){
 				initString = String.Format( "{0},",
 				localNames[i] );
@@ -257,7 +257,7 @@ namespace SelteTec
 			}
 			rString = rString.TrimEnd(',')+"]";
 			
-			rString += " \"forcedGlobal\":[ ";
+			rString += ", \"forcedGlobal\":[ ";
 			for( i=0; i<forcedGlobal.Count; i++ ){
 				initString = String.Format( "{0},",
 				forcedGlobal[i] );

@@ -12,24 +12,52 @@ namespace SelvaTec
         [STAThread]
         public static int Main(string[] args)
         {
+            if (args.Length == 3 && args[0] == "-c")
+                return compile(args[1], args[2]);
             if (args.Length != 1)
             {
-                Console.Error.WriteLine("usage: SelvaTec script" + Compiler.EXT);
+                Console.Error.WriteLine("usage: SelvaTec script" + Compiler.EXT + " | SelvaTec compiled | SelvaTec -c script" + Compiler.EXT + " compiled");
                 return 2;
             }
             return runScript(args[0]);
         }
 
         /// <summary>
-        /// Compiles the script and runs its main(); the exit code is sys.exit's, or 1 after an
-        /// error.
+        /// Writes the compiled script to a file that runScript runs.
+        /// </summary>
+        public static int compile(string path, string compiledPath)
+        {
+            Statement.init();
+            try
+            {
+                File.WriteAllText(compiledPath, Statement.save(Compiler.compileMain(path)));
+                return 0;
+            }
+            catch (CompileError e)
+            {
+                PDCon.Write(e + "\n");
+            }
+            catch (IOException e)
+            {
+                PDCon.Write(e.Message + "\n");
+            }
+            return 1;
+        }
+
+        /// <summary>
+        /// Compiles the script, or reads a compiled one, and runs its main(); the exit code is
+        /// sys.exit's, or 1 after an error.
         /// </summary>
         public static int runScript(string path)
         {
             Statement.init();
             try
             {
-                Statement.start(Compiler.compileMain(path));
+                string text = File.ReadAllText(path, BiFunc.asciiEncoding);
+                int main = text.TrimStart().StartsWith("{") ? Statement.load(text) : Compiler.compileMain(path);
+                if (main < 0)
+                    throw new CompileError(Compiler.ERR_BADSTATEMENT, path, 1);
+                Statement.start(main);
             }
             catch (CompileError e)
             {
