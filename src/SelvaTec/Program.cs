@@ -1,14 +1,23 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
+using LanreLio;
 using SelteTec;
 
 namespace SelvaTec
 {
     /// <summary>
-    /// The program: SelvaTec script runs a script file.
+    /// The program: SelvaTec script runs a script file in a window. The script's main() runs in
+    /// slices on the window's timer, between which the runtime's input, sound and drawing run.
     /// </summary>
     public static class Program
     {
+        const int STEPS_PER_TICK = 50000;
+        static Form form;
+        static Timer timer;
+        static bool crashHandlers = false;
+
         [STAThread]
         public static int Main(string[] args)
         {
@@ -44,34 +53,154 @@ namespace SelvaTec
             return 1;
         }
 
+        static int compileOrLoad(string path)
+        {
+            string text = File.ReadAllText(path, BiFunc.asciiEncoding);
+            int main = text.TrimStart().StartsWith("{") ? Statement.load(text) : Compiler.compileMain(path);
+            if (main < 0)
+                throw new CompileError(Compiler.ERR_BADSTATEMENT, path, 1);
+            return main;
+        }
+
+        static void crash(Exception e)
+        {
+            File.WriteAllText(Config.crashDumpPath, e.ToString());
+            PDCon.Write(e.Message + "\n");
+            Statement.running = false;
+            Statement.exitCode = 1;
+            if (form != null)
+                form.Close();
+        }
+
         /// <summary>
-        /// Compiles the script, or reads a compiled one, and runs its main(); the exit code is
-        /// sys.exit's, or 1 after an error.
+        /// Opens the window, compiles the script, or reads a compiled one, and runs its main()
+        /// until it returns, calls sys.exit or the window closes. The exit code is sys.exit's, or
+        /// 1 after an error.
         /// </summary>
         public static int runScript(string path)
         {
+            if (!crashHandlers)
+            {
+                crashHandlers = true;
+                Application.ThreadException += (s, e) => crash(e.Exception);
+                AppDomain.CurrentDomain.UnhandledException += (s, e) => crash((Exception)e.ExceptionObject);
+            }
+            Config.loadINI();
+            foreach (string key in Config.defaults.Keys)
+                Config.ensureDefault(key, Config.defaults[key]);
             Statement.init();
+            form = new Form
+            {
+                Text = Path.GetFileName(path),
+                StartPosition = FormStartPosition.Manual,
+                Location = new Point(Config.getIntVal("WINDOW_X"), Config.getIntVal("WINDOW_Y")),
+                Size = new Size(Config.getIntVal("WINDOW_WIDTH"), Config.getIntVal("WINDOW_HEIGHT")),
+                KeyPreview = true
+            };
+            if (Config.getIntVal("FULLSCREEN") != 0)
+            {
+                form.FormBorderStyle = FormBorderStyle.None;
+                form.WindowState = FormWindowState.Maximized;
+                GUI.isFullScreen = true;
+            }
+            GUI.initGUIFuncs(form);
+            Input.initInputFuncs(form);
+            Play.initPlayFuncs(form);
+            DOMRes.initDOMResFuncs();
+            DOMRes.addFormRef(form);
             try
             {
-                string text = File.ReadAllText(path, BiFunc.asciiEncoding);
-                int main = text.TrimStart().StartsWith("{") ? Statement.load(text) : Compiler.compileMain(path);
-                if (main < 0)
-                    throw new CompileError(Compiler.ERR_BADSTATEMENT, path, 1);
-                Statement.start(main);
+                Statement.start(compileOrLoad(path));
             }
-            catch (CompileError e)
+            catch (Exception e) when (e is CompileError || e is IOException)
             {
-                PDCon.Write(e + "\n");
+                PDCon.Write((e is CompileError ? e.ToString() : e.Message) + "\n");
+                Play.shutDown();
+                form.Dispose();
                 return 1;
             }
-            catch (IOException e)
+            form.KeyDown += (s, e) => Input.eventKeyDown(e.KeyValue & 0xFF, Control.IsKeyLocked(Keys.CapsLock), Control.IsKeyLocked(Keys.NumLock), Control.IsKeyLocked(Keys.Scroll));
+            form.KeyUp += (s, e) => Input.eventKeyUp(e.KeyValue & 0xFF);
+            form.Deactivate += (s, e) => Input.cancelEventKeyDowns();
+            form.MouseMove += (s, e) =>
             {
-                PDCon.Write(e.Message + "\n");
-                return 1;
-            }
-            while (Statement.run(10000))
-                Statement.runCallbacks();
+                Input.mouseX = e.X;
+                Input.mouseY = e.Y;
+                Input.recvMMove = true;
+            };
+            form.MouseDown += (s, e) =>
+            {
+                Input.mDownStatus[button(e.Button)] = 1;
+                Input.recvMDown = true;
+            };
+            form.MouseUp += (s, e) =>
+            {
+                Input.mDownStatus[button(e.Button)] = 0;
+                Input.recvMUp = true;
+            };
+            form.MouseWheel += (s, e) =>
+            {
+                Input.mWheel += e.Delta;
+                Input.recvMWheel = true;
+            };
+            form.ClientSizeChanged += (s, e) =>
+            {
+                GUI.resizedWidth = form.ClientSize.Width;
+                GUI.resizedHeight = form.ClientSize.Height;
+                GUI.resizeRequired = true;
+            };
+            form.FormClosing += (s, e) => closing();
+            timer = new Timer { Interval = 15 };
+            timer.Tick += (s, e) => tick();
+            timer.Start();
+            Application.Run(form);
             return Statement.exitCode;
+        }
+
+        static int button(MouseButtons b)
+        {
+            switch (b)
+            {
+                case MouseButtons.Right: return 1;
+                case MouseButtons.Middle: return 2;
+                case MouseButtons.XButton1: return 3;
+                case MouseButtons.XButton2: return 4;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// A slice of the script, which ends early once it has queued a frame, then the queued
+        /// callbacks, input, sound and drawing.
+        /// </summary>
+        static void tick()
+        {
+            for (int i = 0; i < STEPS_PER_TICK && Statement.running && !GUI.drawingRequired; i++)
+                Statement.run(1);
+            Statement.runCallbacks();
+            Input.feedRepeat(Environment.TickCount);
+            Input.pollDevices();
+            Play.processSound();
+            GUI.processDrawing();
+            if (!Statement.running)
+                form.Close();
+        }
+
+        static void closing()
+        {
+            timer.Stop();
+            Statement.running = false;
+            if (form.WindowState == FormWindowState.Normal)
+            {
+                Config.setVal("WINDOW_X", form.Location.X);
+                Config.setVal("WINDOW_Y", form.Location.Y);
+                Config.setVal("WINDOW_WIDTH", form.Size.Width);
+                Config.setVal("WINDOW_HEIGHT", form.Size.Height);
+            }
+            Config.saveINI();
+            GUI.shutDown();
+            Input.shutDown();
+            Play.shutDown();
         }
     }
 }

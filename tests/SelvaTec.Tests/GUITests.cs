@@ -13,7 +13,7 @@ public class GUITests
         Assert.True(Statement.callBIHandler(module, name));
     }
 
-    static unsafe uint pixel(int x, int y)
+    public static unsafe uint pixel(int x, int y)
     {
         var dr = GUI.pPrimitiveBuffer.Map(0, SharpDX.Direct3D10.MapMode.WriteDiscard, SharpDX.Direct3D10.MapFlags.None);
         uint p = ((uint*)dr.DataPointer.ToPointer())[((y * dr.Pitch) >> 2) + x];

@@ -8,6 +8,11 @@ static class Script
 {
     public static string dir = Path.Combine(Path.GetTempPath(), "selvatec-tests");
 
+    static Script()
+    { // the program's INI goes here too
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+    }
+
     public static int run(string source, out string output, string name = "main.pd")
     {
         Directory.CreateDirectory(dir);
