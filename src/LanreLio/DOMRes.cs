@@ -623,15 +623,18 @@ namespace LanreLio {
             if (key == "") key = path;
             try {
                 Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read);
-                loadAudioFromStream(key, st, (int)st.Length); 
+                loadAudioFromStream(key, st, (int)st.Length, path);
                 st.Close();
             } catch {
                 Statement.hasError = 301;
             }
         }
 
-        public static void loadAudioFromStream(string rName, Stream st, int stLen) {
-            string n = rName.ToUpper();
+        /// <summary>
+        /// The format is told by the file's name: srcName when given, else rName.
+        /// </summary>
+        public static void loadAudioFromStream(string rName, Stream st, int stLen, string srcName = null) {
+            string n = (srcName ?? rName).ToUpper();
             if (n.EndsWith(".WAV")) {
                 // Reads the 36-byte RIFF/WAVE header with the fmt chunk. Fields are little-endian,
                 // which BitConverter matches on x86 and x64 Windows.

@@ -323,7 +323,7 @@ public class Fx {
 	/// </summary>
 	public static void establishVolume(object v, VolMeasures vm) {
 		if (vm == VolMeasures.VM_ZPLAY) {
-			stagedVolumePos = clipVal((int)v, 0, 50);
+			stagedVolumePos = clipVal(Convert.ToInt32(v), 0, 50);
 			stagedVolumeLinear = volume_table[stagedVolumePos];
 			return;
 		}
@@ -332,7 +332,7 @@ public class Fx {
 			stagedVolumeLinear = clipVal((double)v, 0, 1);
 		}
 		else if (vm == VolMeasures.VM_MIDI) {
-			stagedVolumeLinear = clipVal((int)v/127.0, 0, 1);
+			stagedVolumeLinear = clipVal(Convert.ToInt32(v)/127.0, 0, 1);
 		}
 		else {
 			// Decibels to amplitude: -6.02 dB gives about 0.5.

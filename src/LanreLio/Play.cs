@@ -264,7 +264,7 @@ namespace LanreLio {
                    Fx.fxEnv[ch].playNamedSample(inpName.s, Fx.namedSamples[inpName.s].samples.Length / Fx.SR);
                 }
                 else if (iMix is String) {
-                   Fx.add2Queues(inpName.s, -1, -1);
+                   Fx.add2Queues(iMix as String, -1, -1);
                 }
              }
              else {

@@ -151,7 +151,17 @@ namespace SelvaTec
             };
             form.FormClosing += (s, e) => closing();
             timer = new Timer { Interval = 15 };
-            timer.Tick += (s, e) => tick();
+            timer.Tick += (s, e) =>
+            {
+                try
+                {
+                    tick();
+                }
+                catch (Exception x)
+                {
+                    crash(x);
+                }
+            };
             timer.Start();
             Application.Run(form);
             return Statement.exitCode;

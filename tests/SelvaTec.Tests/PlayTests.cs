@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using LanreLio;
+using Xunit;
+
+public class PlayTests
+{
+    /// <summary>
+    /// A 0.1 s mono 16-bit 440 Hz tone.
+    /// </summary>
+    public static void writeTone(string path)
+    {
+        MemoryStream data = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(data);
+        for (int i = 0; i < 4410; i++)
+            w.Write((short)(12000 * Math.Sin(2 * Math.PI * 440 * i / 44100)));
+        byte[] samples = data.ToArray();
+        using (BinaryWriter f = new BinaryWriter(File.Create(path)))
+        {
+            f.Write("RIFF".ToCharArray()); f.Write(36 + samples.Length); f.Write("WAVEfmt ".ToCharArray());
+            f.Write(16); f.Write((short)1); f.Write((short)1); f.Write(44100); f.Write(88200); f.Write((short)2); f.Write((short)16);
+            f.Write("data".ToCharArray()); f.Write(samples.Length); f.Write(samples);
+        }
+    }
+
+    static int peak(byte[] buffer)
+    {
+        int p = 0;
+        for (int i = 0; i + 1 < buffer.Length; i += 2)
+            p = Math.Max(p, Math.Abs((int)BitConverter.ToInt16(buffer, i)));
+        return p;
+    }
+
+    /// <summary>
+    /// Runs the script and returns the loudest sample in the sound buffer while its global
+    /// phase is 1.
+    /// </summary>
+    static int run(string body, out string output)
+    {
+        writeTone(Path.Combine(Script.dir, "tone.wav"));
+        Play.playActive = false; // as in a new process: an earlier run's buffer was stopped
+        int loudest = 0;
+        Timer t = new Timer { Interval = 20 };
+        t.Tick += (s, e) => { if (1.Equals(GUI.getTrackedGlobal("phase"))) loudest = Math.Max(loudest, peak(Play.dsSecondaryBuf.Contents)); };
+        t.Start();
+        Script.run("import GUI\nimport Play\nimport Res\n\nphase = 0\n\ndef wait(n):\n    for i in range(n):\n        GUI.startDrawing()\n        GUI.endDrawing(1)\n\n"
+            + "def main():\n    global phase\n    Res.setCurDir(\"" + Script.dir.Replace("\\", "/") + "\")\n    Res.loadAudio(\"tone.wav\", \"\", \"tone\")\n"
+            + "    Play.initPlay({\"DEFAULT_INSTRUMENTS\": [\"tone\"], \"DEFAULT_NEW_CHANNEL\": 9})\n" + body, out output);
+        t.Stop();
+        return loudest;
+    }
+
+    [Fact]
+    public void PlayStringsOnTwoChannelsSoundUntilStopped()
+    {
+        string output;
+        int loudest = run(@"
+    Play.setInstrument(1, ""tone"", 0)
+    Play.playSingle(""Z00U240:O04SCDEF"", 0)
+    Play.playSingle(""Z01U240:O03SCEGC"", 1)
+    phase = 1
+    print(Play.isChannelPlaying(0), Play.isChannelPlaying(1), Play.isAnyChannelPlaying())
+    Play.setTempo(300, 0, 1)
+    Play.setVolume(0.8, 0, 0, 1)
+    print(Play.getTempo(0), Play.getVolume(1, 0))
+    frame = 0
+    while Play.isAnyChannelPlaying() and frame < 300:
+        wait(1)
+        frame += 1
+    print(Play.isChannelPlaying(0), Play.isAnyChannelPlaying(), frame < 300)
+    Res.addString(""loop"", ""Z02U120:O04QCDEC"")
+    Play.playRep(""loop"", 2, 0)
+    wait(20)
+    print(Play.isChannelPlaying(2))
+    Play.stopAll()
+    phase = 2
+    print(Play.isAnyChannelPlaying())
+    wait(100)
+", out output);
+        Assert.Equal("1 1 1\n300 0.8\n0 0 1\n1\n0\n", output);
+        Assert.True(loudest > 1000, "loudest " + loudest);
+        Assert.Equal(0, peak(Play.dsSecondaryBuf.Contents));
+    }
+
+    [Fact]
+    public void WavInstrumentSoundsWhilePlaying()
+    {
+        string output;
+        int loudest = run(@"
+    phase = 1
+    print(Play.playSingle(""tone"", 5), Play.isChannelPlaying(5))
+    wait(40)
+    print(Play.isChannelPlaying(5))
+", out output);
+        Assert.Equal("5 1\n0\n", output);
+        Assert.True(loudest > 1000, "loudest " + loudest);
+    }
+}
