@@ -1,29 +1,10 @@
 using System;
-using System.IO;
 using System.Windows.Forms;
 using LanreLio;
 using Xunit;
 
 public class PlayTests
 {
-    /// <summary>
-    /// A 0.1 s mono 16-bit 440 Hz tone.
-    /// </summary>
-    public static void writeTone(string path)
-    {
-        MemoryStream data = new MemoryStream();
-        BinaryWriter w = new BinaryWriter(data);
-        for (int i = 0; i < 4410; i++)
-            w.Write((short)(12000 * Math.Sin(2 * Math.PI * 440 * i / 44100)));
-        byte[] samples = data.ToArray();
-        using (BinaryWriter f = new BinaryWriter(File.Create(path)))
-        {
-            f.Write("RIFF".ToCharArray()); f.Write(36 + samples.Length); f.Write("WAVEfmt ".ToCharArray());
-            f.Write(16); f.Write((short)1); f.Write((short)1); f.Write(44100); f.Write(88200); f.Write((short)2); f.Write((short)16);
-            f.Write("data".ToCharArray()); f.Write(samples.Length); f.Write(samples);
-        }
-    }
-
     static int peak(byte[] buffer)
     {
         int p = 0;
@@ -38,14 +19,13 @@ public class PlayTests
     /// </summary>
     static int run(string body, out string output)
     {
-        writeTone(Path.Combine(Script.dir, "tone.wav"));
         Play.playActive = false; // as in a new process: an earlier run's buffer was stopped
         int loudest = 0;
         Timer t = new Timer { Interval = 20 };
         t.Tick += (s, e) => { if (1.Equals(GUI.getTrackedGlobal("phase"))) loudest = Math.Max(loudest, peak(Play.dsSecondaryBuf.Contents)); };
         t.Start();
         Script.run("import GUI\nimport Play\nimport Res\n\nphase = 0\n\ndef wait(n):\n    for i in range(n):\n        GUI.startDrawing()\n        GUI.endDrawing(1)\n\n"
-            + "def main():\n    global phase\n    Res.setCurDir(\"" + Script.dir.Replace("\\", "/") + "\")\n    Res.loadAudio(\"tone.wav\", \"\", \"tone\")\n"
+            + "def main():\n    global phase\n    Res.setCurDir(\"" + ResTests.data + "\")\n    Res.loadAudio(\"tone.wav\", \"\", \"tone\")\n"
             + "    Play.initPlay({\"DEFAULT_INSTRUMENTS\": [\"tone\"], \"DEFAULT_NEW_CHANNEL\": 9})\n" + body, out output);
         t.Stop();
         return loudest;
