@@ -153,4 +153,51 @@ def main():
         Assert.Equal(1, Script.run("def f(a, b=2):\n    return a + b\n\ndef main():\n    print(f(1), f(1, 5))\n    f()\n", out output));
         Assert.EndsWith("3 6\n" + System.IO.Path.Combine(Script.dir, "main.pd") + ", line 6: Incorrect number of function arguments\n", output);
     }
+
+    [Fact]
+    public void SlicesShortCircuitsAndOperatorErrors()
+    {
+        string output = Script.run(@"
+calls = 0
+
+def bump():
+    global calls
+    calls += 1
+    return 1
+
+def main():
+    s = ""abcdef""
+    l = [1, 2, 3, 4, 5]
+    print(s[1:5:2], s[-2:], s[::-2], s[4:1:-1], len(l[1:-1]), l[::-1][0], l[-9:2][1], ""cd"" in s, 3 in l)
+    x = 0 and bump()
+    y = 1 or bump()
+    z = 1 and bump()
+    print(x, y, z, calls)
+    try:
+        x = ""a"" + 1
+    except OperationError:
+        print(""undefined operator"")
+    try:
+        x = 1 // 0
+    except OperationError:
+        print(""division by zero"")
+    try:
+        x = {""a"": 1}[1]
+    except TypeError:
+        print(""key must be a string"")
+    try:
+        x = l[""x""]
+    except TypeError:
+        print(""index must be an int"")
+    try:
+        x = len(5)
+    except TypeError:
+        print(""no length"")
+    try:
+        x = {1: 2}
+    except TypeError:
+        print(""string keys only"")
+");
+        Assert.Equal("bd ef fdb edc 3 5 2 1 1\n0 1 1 1\nundefined operator\ndivision by zero\nkey must be a string\nindex must be an int\nno length\nstring keys only\n", output);
+    }
 }
