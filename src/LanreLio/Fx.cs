@@ -23,11 +23,11 @@ public class Fx {
 		FX_ECHO_ENVELOPE,
 		FX_ECHO_PERCUSSION
 	};
+	public const States eState_emptyBuffer = States.FX_DORMANT; // channel idle
 	/// <summary>
 	/// The first value of each queue entry is one of these codes, followed by its arguments.
 	/// Single-letter play codes use the low range; Y codes (see yCodeLookups) use 64 and up.
 	/// </summary>
-	public const States eState_emptyBuffer = States.FX_DORMANT; // channel idle
 	public enum Codes {
 		OP_NOP = 0,
 		OP_SET_ACTIVE_CHANNEL,

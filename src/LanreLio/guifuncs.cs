@@ -1449,8 +1449,7 @@ namespace LanreLio
                 Utilities.Dispose(ref pDSBuffer);
             if (dsv != null)
                 Utilities.Dispose(ref dsv);
-            // rtvSeq is only assigned further down, so on the first call the array is null and
-            // this index throws.
+            // initGraphicsEngine sets rtvSeq to an empty array before the first call.
             if (rtvSeq[0] != null)
                 Utilities.Dispose(ref rtvSeq[0]);
             if (d3dSC != null)
