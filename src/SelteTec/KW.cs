@@ -18,7 +18,6 @@ namespace SelteTec
         public const int T_STRING = 257, T_INT = 258, T_FLOAT = 253, T_KEYWORD = 241, T_IDENT = 256, T_NEWLINE = 250, T_INDENT = 251, T_DEDENT = 252, T_EOF = 255;
 
         // run-time error codes: 256 + index into errorLookup.runTimeErrors
-        public const int ERROR_BASE = 256;
         public const int ERROR_BAD_JSON_SYNTAX = 289;
         public const int ERROR_RESOURCE_INCOMPATIBLE_TYPE = 299;
 

@@ -36,7 +36,6 @@ namespace SelteTec
         public static int top = 1;
         public static int line = 0;
         public static int exitCode = 0;
-        public static string errorText = null;
 
         class Frame
         {
@@ -130,7 +129,6 @@ namespace SelteTec
             hasError = 0;
             running = false;
             exitCode = 0;
-            errorText = null;
         }
 
         public static double floatConst(int token)
@@ -288,7 +286,7 @@ namespace SelteTec
             }
         }
 
-        public static void raise(int code)
+        static void raise(int code)
         {
             throwException(new ScriptException { kw = (int)errorLookup.runTimeExceptionIDs[code - 256], code = code, msg = errorLookup.runTimeErrors[code - 256] });
         }
@@ -310,8 +308,7 @@ namespace SelteTec
                 return;
             }
             string file = frames.Count > 0 ? KW.str(frames[frames.Count - 1].fd.fileID) : "";
-            errorText = String.Format("{0}, line {1}: {2}", file, line, e.msg);
-            PDCon.Write(errorText + "\n");
+            PDCon.Write(String.Format("{0}, line {1}: {2}\n", file, line, e.msg));
             running = false;
             exitCode = 1;
         }
