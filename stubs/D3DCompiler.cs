@@ -1,13 +1,11 @@
-// Stand-in for SharpDX.D3DCompiler, which calls the native shader compiler: it keeps the source
-// it is given and compiles nothing.
+// Stand-in for SharpDX.D3DCompiler, which calls the native shader compiler: it compiles nothing.
 using System;
 
 namespace SharpDX.D3DCompiler
 {
     public class ShaderBytecode : IDisposable
     {
-        public string Source;
-        public static ShaderBytecode Compile(string source, string entryPoint, string profile) { return new ShaderBytecode { Source = source }; }
+        public static ShaderBytecode Compile(string source, string entryPoint, string profile) { return new ShaderBytecode(); }
         public void Dispose() { }
     }
 

@@ -29,7 +29,6 @@ namespace SharpDX.DXGI
     {
         Device device;
         Texture2D backBuffer;
-        public int Presented;
 
         public SwapChain(Device dev, SwapChainDescription desc)
         {
@@ -41,6 +40,6 @@ namespace SharpDX.DXGI
         {
             backBuffer = new Texture2D(device, new Texture2DDescription { Width = width, Height = height, Format = format, MipLevels = 1, ArraySize = 1 });
         }
-        public void Present(int syncInterval, PresentFlags flags) { Presented++; }
+        public void Present(int syncInterval, PresentFlags flags) { }
     }
 }

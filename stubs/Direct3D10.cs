@@ -1,6 +1,6 @@
 // Stand-in for SharpDX.Direct3D10, which NuGet does not serve here and which needs native
-// Direct3D 10. It draws nothing: textures hold real CPU memory, the device's stages keep what is
-// bound to them, and everything else only exists so that LanreLio's renderer runs.
+// Direct3D 10. It draws nothing: textures hold real CPU memory, and everything else only exists
+// so that LanreLio's renderer runs.
 using System;
 using System.Runtime.InteropServices;
 using SharpDX.Direct3D;
@@ -23,8 +23,7 @@ namespace SharpDX.Direct3D10
 
     public class DeviceChild : IDisposable
     {
-        public bool IsDisposed;
-        public virtual void Dispose() { IsDisposed = true; }
+        public virtual void Dispose() { }
     }
 
     public class Device : DeviceChild
@@ -34,11 +33,10 @@ namespace SharpDX.Direct3D10
         public RasterizerStage Rasterizer = new RasterizerStage();
         public ShaderStage<VertexShader> VertexShader = new ShaderStage<VertexShader>();
         public ShaderStage<PixelShader> PixelShader = new ShaderStage<PixelShader>();
-        public SwapChainDescription swapChainDescription;
 
         public static void CreateWithSwapChain(DriverType driverType, DeviceCreationFlags flags, SwapChainDescription desc, out Device device, out SwapChain swapChain)
         {
-            device = new Device { swapChainDescription = desc };
+            device = new Device();
             swapChain = new SwapChain(device, desc);
         }
         public void ClearState() { }
@@ -52,37 +50,28 @@ namespace SharpDX.Direct3D10
     {
         public InputLayout InputLayout;
         public PrimitiveTopology PrimitiveTopology;
-        public VertexBufferBinding VertexBuffer;
-        public Buffer IndexBuffer;
-        public void SetVertexBuffers(int slot, VertexBufferBinding binding) { VertexBuffer = binding; }
-        public void SetIndexBuffer(Buffer buffer, Format format, int offset) { IndexBuffer = buffer; }
+        public void SetVertexBuffers(int slot, VertexBufferBinding binding) { }
+        public void SetIndexBuffer(Buffer buffer, Format format, int offset) { }
     }
 
     public class OutputMergerStage
     {
-        public RenderTargetView[] RenderTargets;
-        public BlendState BlendState;
-        public void SetRenderTargets(int count, RenderTargetView[] views, DepthStencilView depthView) { RenderTargets = views; }
-        public void SetBlendState(BlendState state, RawColor4 factor, int mask) { BlendState = state; }
+        public void SetRenderTargets(int count, RenderTargetView[] views, DepthStencilView depthView) { }
+        public void SetBlendState(BlendState state, RawColor4 factor, int mask) { }
     }
 
     public class RasterizerStage
     {
         public RasterizerState State;
-        public Viewport Viewport;
-        public void SetViewports(Viewport viewport) { Viewport = viewport; }
+        public void SetViewports(Viewport viewport) { }
     }
 
     public class ShaderStage<T>
     {
-        public T Shader;
-        public Buffer[] ConstantBuffers = new Buffer[2];
-        public SamplerState Sampler;
-        public ShaderResourceView ShaderResource;
-        public void Set(T shader) { Shader = shader; }
-        public void SetConstantBuffer(int slot, Buffer buffer) { ConstantBuffers[slot] = buffer; }
-        public void SetSampler(int slot, SamplerState state) { Sampler = state; }
-        public void SetShaderResource(int slot, ShaderResourceView view) { ShaderResource = view; }
+        public void Set(T shader) { }
+        public void SetConstantBuffer(int slot, Buffer buffer) { }
+        public void SetSampler(int slot, SamplerState state) { }
+        public void SetShaderResource(int slot, ShaderResourceView view) { }
     }
 
     public struct Texture2DDescription
@@ -128,11 +117,7 @@ namespace SharpDX.Direct3D10
 
     public class Buffer : DeviceChild
     {
-        public int SizeInBytes;
-        public Buffer(Device device, int sizeInBytes, ResourceUsage usage, BindFlags bindFlags, CpuAccessFlags cpuFlags, ResourceOptionFlags optionFlags)
-        {
-            SizeInBytes = sizeInBytes;
-        }
+        public Buffer(Device device, int sizeInBytes, ResourceUsage usage, BindFlags bindFlags, CpuAccessFlags cpuFlags, ResourceOptionFlags optionFlags) { }
         public static Buffer Create<T>(Device device, BindFlags bindFlags, T[] data, int sizeInBytes, ResourceUsage usage, CpuAccessFlags cpuFlags, ResourceOptionFlags optionFlags, int structureStride) where T : struct
         {
             return new Buffer(device, data.Length * Utilities.SizeOf<T>(), usage, bindFlags, cpuFlags, optionFlags);
@@ -141,27 +126,22 @@ namespace SharpDX.Direct3D10
 
     public struct VertexBufferBinding
     {
-        public Buffer Buffer;
-        public int Stride, Offset;
-        public VertexBufferBinding(Buffer buffer, int stride, int offset) { Buffer = buffer; Stride = stride; Offset = offset; }
+        public VertexBufferBinding(Buffer buffer, int stride, int offset) { }
     }
 
     public class RenderTargetView : DeviceChild
     {
-        public Texture2D Resource;
-        public RenderTargetView(Device device, Texture2D resource) { Resource = resource; }
+        public RenderTargetView(Device device, Texture2D resource) { }
     }
 
     public class DepthStencilView : DeviceChild
     {
-        public Texture2D Resource;
-        public DepthStencilView(Device device, Texture2D resource) { Resource = resource; }
+        public DepthStencilView(Device device, Texture2D resource) { }
     }
 
     public class ShaderResourceView : DeviceChild
     {
-        public Texture2D Resource;
-        public ShaderResourceView(Device device, Texture2D resource) { Resource = resource; }
+        public ShaderResourceView(Device device, Texture2D resource) { }
     }
 
     public class VertexShader : DeviceChild
@@ -176,31 +156,22 @@ namespace SharpDX.Direct3D10
 
     public struct InputElement
     {
-        public string SemanticName;
-        public int SemanticIndex, AlignedByteOffset, Slot;
-        public Format Format;
-        public InputElement(string name, int index, Format format, int offset, int slot)
-        {
-            SemanticName = name; SemanticIndex = index; Format = format; AlignedByteOffset = offset; Slot = slot;
-        }
+        public InputElement(string name, int index, Format format, int offset, int slot) { }
     }
 
     public class InputLayout : DeviceChild
     {
-        public InputElement[] Elements;
-        public InputLayout(Device device, D3DCompiler.ShaderSignature signature, InputElement[] elements) { Elements = elements; }
+        public InputLayout(Device device, D3DCompiler.ShaderSignature signature, InputElement[] elements) { }
     }
 
     public class SamplerState : DeviceChild
     {
-        public Filter Filter;
-        public SamplerState(Device device, Filter filter) { Filter = filter; }
+        public SamplerState(Device device, Filter filter) { }
     }
 
     public class BlendState : DeviceChild
     {
-        public bool IsBlendEnabled;
-        public BlendState(Device device, bool blendEnabled) { IsBlendEnabled = blendEnabled; }
+        public BlendState(Device device, bool blendEnabled) { }
     }
 
     public class RasterizerState : DeviceChild
@@ -220,10 +191,9 @@ namespace SharpDX.Direct3D10
     public class Sprite : DeviceChild
     {
         public RawMatrix ViewTransform, ProjectionTransform;
-        public int Drawn;
         public Sprite(Device device, int bufferSize) { }
         public void Begin(SpriteFlags flags) { }
-        public void DrawSpritesBuffered(SpriteInstance[] instances) { Drawn += instances.Length; }
+        public void DrawSpritesBuffered(SpriteInstance[] instances) { }
         public void Flush() { }
         public void End() { }
     }
