@@ -82,7 +82,9 @@ namespace SelteTec
         FuncDef fd;
         Dictionary<int, int> locals;
         List<Loop> loops;
-        int tryDepth;
+        // the finally block (its token position, or -1) of each try level around the code
+        List<int> finallies;
+        int tryDepth { get { return finallies.Count; } }
         int lastLoadPos;
 
         static List<int> code { get { return Statement.code; } }
@@ -638,7 +640,7 @@ namespace SelteTec
             for (int i = 0; i < f.paramCount; i++)
                 locals[f.paramNames[i]] = i + 1;
             loops = new List<Loop>();
-            tryDepth = 0;
+            finallies = new List<int>();
             f.entryPoint = code.Count;
             body();
             emit(Statement.Op.RETNONE);
@@ -707,8 +709,7 @@ namespace SelteTec
                 if (loops.Count == 0)
                     fail(isBreak ? ERR_BREAKOUTSIDECONTROL : ERR_CONTINUEOUTSIDECONTROL);
                 Loop l = loops[loops.Count - 1];
-                for (int i = l.tryDepth; i < tryDepth; i++)
-                    emit(Statement.Op.ENDTRY);
+                leaveTries(l.tryDepth);
                 if (isBreak)
                     l.breaks.Add(emitJump(Statement.Op.JMP));
                 else
@@ -717,10 +718,14 @@ namespace SelteTec
             else if (accept(K.K_RETURN))
             {
                 if (cur.kind == KW.T_NEWLINE)
+                {
+                    leaveTries(0);
                     emit(Statement.Op.RETNONE);
+                }
                 else
                 {
                     expr();
+                    leaveTries(0);
                     emit(Statement.Op.RET);
                 }
             }
@@ -916,22 +921,32 @@ namespace SelteTec
         /// <summary>
         /// try: body; except clauses; finally. An exception leaving the body or an except clause
         /// runs the finally block and is raised again; the normal path runs it once more, so the
-        /// finally block is compiled twice.
+        /// finally block is compiled twice, and once more where return, break or continue leaves
+        /// the try.
         /// </summary>
         void tryStatement()
         {
+            int start = ++p;
             p++;
+            skipBlock(null);
+            while (accept(K.K_EXCEPT))
+            {
+                p += isKw(K.K_COLON) ? 1 : 2;
+                skipBlock(null);
+            }
+            int fin = accept(K.K_FINALLY) ? p : -1;
+            p = start;
             int handler = emitJump(Statement.Op.TRY);
-            tryDepth++;
+            finallies.Add(fin);
             block();
-            tryDepth--;
+            finallies.RemoveAt(tryDepth - 1);
             emit(Statement.Op.ENDTRY);
             List<int> normal = new List<int> { emitJump(Statement.Op.JMP) };
             patch(handler);
             int saved = newLocal(0);
             emit(Statement.Op.EXCSAVE, saved);
             int inExcept = emitJump(Statement.Op.TRY);
-            tryDepth++;
+            finallies.Add(fin);
             while (accept(K.K_EXCEPT))
             {
                 int next = -1;
@@ -950,14 +965,13 @@ namespace SelteTec
                 if (next >= 0)
                     patch(next);
             }
-            tryDepth--;
+            finallies.RemoveAt(tryDepth - 1);
             emit(Statement.Op.ENDTRY);
             int noMatch = emitJump(Statement.Op.JMP);
             patch(inExcept);
             emit(Statement.Op.EXCSAVE, saved);
             patch(noMatch);
-            int fin = accept(K.K_FINALLY) ? p : -1;
-            if (fin >= 0)
+            if (accept(K.K_FINALLY))
                 block();
             emit(Statement.Op.RERAISE, saved);
             foreach (int n in normal)
@@ -967,6 +981,25 @@ namespace SelteTec
                 p = fin;
                 block();
             }
+        }
+
+        /// <summary>
+        /// Leaves the try levels above depth, innermost first, running the finally block of each.
+        /// </summary>
+        void leaveTries(int depth)
+        {
+            int at = p;
+            List<int> outer = finallies;
+            for (int i = outer.Count - 1; i >= depth; i--)
+            {
+                emit(Statement.Op.ENDTRY);
+                finallies = outer.GetRange(0, i);
+                p = outer[i];
+                if (p >= 0)
+                    block();
+            }
+            finallies = outer;
+            p = at;
         }
 
         // ---------------------------------------------------------------- expressions

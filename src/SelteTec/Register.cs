@@ -104,10 +104,15 @@ namespace SelteTec
         }
         /// <summary>
         /// Tests val's runtime type in order; null becomes tNone, and any type not listed becomes
-        /// tIntrinsic.
+        /// tIntrinsic. A Register, as a variable keeps a range, is copied.
         /// </summary>
         public void setAny(Object val)
         {
+            if (val is Register)
+            {
+                set((Register)val);
+                return;
+            }
             o = val;
             if (val is int)
                 typeID = KW.tInt;

@@ -50,13 +50,13 @@ namespace SelteTec
         }
 
         /// <summary>
-        /// An exception being handled: the keyword it raises, its run-time code (0 for raise) and
-        /// its text.
+        /// An exception being handled: the keyword it raises, its run-time code (0 for raise), its
+        /// text, and the file and line where it was raised.
         /// </summary>
         public class ScriptException
         {
-            public int kw, code;
-            public string msg;
+            public int kw, code, line;
+            public string msg, file;
         }
 
         class VMError : Exception
@@ -191,22 +191,29 @@ namespace SelteTec
             PDDict d = JSON.parseJSON(text) as PDDict;
             if (d == null || !d.d.ContainsKey("code"))
                 return -1;
-            List<string> strings = new List<string>();
-            foreach (object s in (d.d["strings"] as PDList).l)
-                strings.Add((string)s);
-            KW.reset(strings);
-            code.Clear();
-            foreach (object i in (d.d["code"] as PDList).l)
-                code.Add((int)i);
-            FuncDef.funcDefs.Clear();
-            foreach (object f in (d.d["funcs"] as PDList).l)
-                FuncDef.funcDefs.Add(new FuncDef(f as PDDict));
-            FuncDef.nextFunc = FuncDef.funcDefs.Count;
-            ClassDef.classDefs.Clear();
-            foreach (object c in (d.d["classes"] as PDList).l)
-                ClassDef.classDefs.Add(new ClassDef(c as PDDict));
-            ClassDef.nextClass = ClassDef.classDefs.Count;
-            return d.getInt("main", -1);
+            try
+            {
+                List<string> strings = new List<string>();
+                foreach (object s in (d.d["strings"] as PDList).l)
+                    strings.Add((string)s);
+                KW.reset(strings);
+                code.Clear();
+                foreach (object i in (d.d["code"] as PDList).l)
+                    code.Add((int)i);
+                FuncDef.funcDefs.Clear();
+                foreach (object f in (d.d["funcs"] as PDList).l)
+                    FuncDef.funcDefs.Add(new FuncDef(f as PDDict));
+                FuncDef.nextFunc = FuncDef.funcDefs.Count;
+                ClassDef.classDefs.Clear();
+                foreach (object c in (d.d["classes"] as PDList).l)
+                    ClassDef.classDefs.Add(new ClassDef(c as PDDict));
+                ClassDef.nextClass = ClassDef.classDefs.Count;
+                return d.getInt("main", -1);
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
         }
 
         /// <summary>
@@ -297,6 +304,11 @@ namespace SelteTec
         /// </summary>
         static void throwException(ScriptException e)
         {
+            if (e.file == null)
+            {
+                e.file = frames.Count > 0 ? KW.str(frames[frames.Count - 1].fd.fileID) : "";
+                e.line = line;
+            }
             if (e.kw != (int)K.K_UNCATCHABLEEXCEPTION && handlers.Count > 0 && handlers[handlers.Count - 1].depth > stopDepth)
             {
                 Handler h = handlers[handlers.Count - 1];
@@ -307,8 +319,7 @@ namespace SelteTec
                 excCur = e;
                 return;
             }
-            string file = frames.Count > 0 ? KW.str(frames[frames.Count - 1].fd.fileID) : "";
-            PDCon.Write(String.Format("{0}, line {1}: {2}\n", file, line, e.msg));
+            PDCon.Write(String.Format("{0}, line {1}: {2}\n", e.file, e.line, e.msg));
             running = false;
             exitCode = 1;
         }
@@ -402,6 +413,19 @@ namespace SelteTec
                 running = false;
         }
 
+        /// <summary>
+        /// The value a global or member variable keeps: a range keeps its register, which holds
+        /// its stop and step.
+        /// </summary>
+        static object stored(Register r)
+        {
+            if (r.typeID != KW.tRange)
+                return r.o;
+            Register c = new Register();
+            c.set(r);
+            return c;
+        }
+
         static PDInst makeInst(ClassDef cd)
         {
             PDInst inst = new PDInst(cd, cd.derivedClassID > 0 ? makeInst(ClassDef.classDefs[cd.derivedClassID]) : null);
@@ -426,9 +450,9 @@ namespace SelteTec
                 case Op.LOADL: stack[top++].set(stack[fp + code[pc++]]); break;
                 case Op.STOREL: stack[fp + code[pc++]].set(stack[--top]); break;
                 case Op.LOADG: stack[top++].setAny(staticVars[0].vArr[code[pc++]]); break;
-                case Op.STOREG: staticVars[0].vArr[code[pc++]] = stack[--top].o; break;
+                case Op.STOREG: staticVars[0].vArr[code[pc++]] = stored(stack[--top]); break;
                 case Op.LOADS: n = code[pc++]; stack[top++].setAny(staticVars[n].vArr[code[pc++]]); break;
-                case Op.STORES: n = code[pc++]; staticVars[n].vArr[code[pc++]] = stack[--top].o; break;
+                case Op.STORES: n = code[pc++]; staticVars[n].vArr[code[pc++]] = stored(stack[--top]); break;
                 case Op.GETATTR:
                     inst = member(stack[top - 1], code[pc++], out n);
                     stack[top - 1].setAny(inst.vArr[n]);
@@ -436,7 +460,7 @@ namespace SelteTec
                 case Op.SETATTR:
                     top -= 2;
                     inst = member(stack[top], code[pc++], out n);
-                    inst.vArr[n] = stack[top + 1].o;
+                    inst.vArr[n] = stored(stack[top + 1]);
                     break;
                 case Op.INDEX: top--; index(stack[top - 1], stack[top]); break;
                 case Op.STIDX: top -= 3; storeIndex(stack[top], stack[top + 1], stack[top + 2]); break;

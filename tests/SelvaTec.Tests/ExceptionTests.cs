@@ -51,6 +51,47 @@ def main():
     }
 
     [Fact]
+    public void FinallyRunsOnReturnBreakAndContinue()
+    {
+        string output = Script.run(@"
+def f():
+    try:
+        return ""x""
+    finally:
+        print(""fin"")
+
+def g():
+    try:
+        x = [][3]
+    except IndexError:
+        return ""from except""
+    finally:
+        print(""fin g"")
+
+def main():
+    print(f())
+    for i in range(3):
+        try:
+            if i == 0:
+                continue
+            if i == 1:
+                break
+        finally:
+            print(""loop"", i)
+    print(g())
+");
+        Assert.Equal("fin\nx\nloop 0\nloop 1\nfin g\nfrom except\n", output);
+    }
+
+    [Fact]
+    public void ErrorPassingAFinallyReportsItsOwnLine()
+    {
+        string output;
+        Assert.Equal(1, Script.run("def main():\n    a = [1]\n    try:\n        x = a[9]\n    finally:\n        print(\"f\")\n", out output));
+        Assert.EndsWith("main.pd, line 4: Index out of range\n", output);
+    }
+
+    [Fact]
     public void RaisedExceptionCaughtInTheCaller()
     {
         string output;

@@ -46,6 +46,26 @@ def main():
     }
 
     [Fact]
+    public void RangeKeptInAGlobalOrMember()
+    {
+        string output = Script.run(@"
+r = None
+
+class C:
+    def __init__(self):
+        self.r = range(2, 5)
+
+def main():
+    global r
+    r = range(2, 5)
+    print(r, C().r, len(C().r))
+    for i in r:
+        print(i)
+");
+        Assert.Equal("<range 2:5:1> <range 2:5:1> 3\n2\n3\n4\n", output);
+    }
+
+    [Fact]
     public void StrListAndDictMethods()
     {
         string output = Script.run(@"

@@ -45,4 +45,12 @@ def main():
         Assert.Equal(0, Script.run(File.ReadAllText(compiled), out fromStored, "main.pdc"));
         Assert.Equal(fromSource, fromStored);
     }
+
+    [Fact]
+    public void StoredFileThatIsNoProgramIsAnError()
+    {
+        string output;
+        Assert.Equal(1, Script.run("{\"main\":1,\"code\":[1,2]}", out output, "broken.pdc"));
+        Assert.EndsWith("broken.pdc, line 1: Statement syntax error\n", output);
+    }
 }
