@@ -155,9 +155,8 @@ namespace SelteTec
                 r1.setInt(-1);
                 return 0;
             }
-            // climb out the back
-            if (stop == r1.s.Length)
-                stop--;
+            // the end is excluded, as in find
+            stop--;
             // The count of stop - start + 1 keeps the backward search from passing start.
             int index = r1.s.LastIndexOf(r2.s, stop, stop - start + 1);
             r1.setInt(index);
@@ -1131,7 +1130,7 @@ namespace SelteTec
                 fa = FileAccess.Read;
             }
             else if (rFileMode.s.Contains("a+")) {
-                fm = FileMode.Append;
+                fm = FileMode.OpenOrCreate;
                 fa = FileAccess.ReadWrite;
             }
             else if (rFileMode.s.Contains("a")) {
@@ -1142,6 +1141,9 @@ namespace SelteTec
                 // Any failure to open, such as a missing file under "r", is reported as
                 // OPEN_FAILED_ERROR, and rFP is left unchanged.
                 FileStream fs = File.Open(rFileName.s, fm, fa);
+                // "a+" reads and appends, so it starts at the end
+                if (fm == FileMode.OpenOrCreate)
+                    fs.Seek(0, SeekOrigin.End);
                 rFP.typeID = (int)datatype.FILE;
                 rFP.o = new PDFile(fs);
                 return 0;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 namespace SelteTec {
     public class STD {
@@ -74,7 +75,7 @@ namespace SelteTec {
             double a = GET_F1();
             double b = GET_F2();
             
-            RETURN(Math.IEEERemainder(a, b));            
+            RETURN(a % b);            
         }
 
         static public void math_isinf()
@@ -100,7 +101,7 @@ namespace SelteTec {
 
         /// <summary>
         /// Adds ten terms of a power series in a, each term being the previous power times a*a,
-        /// divided by the next entry in erfFacConstants. The sum is then scaled by 2/pi.
+        /// divided by the next entry in erfFacConstants. The sum is then scaled by 2/sqrt(pi).
         /// </summary>
         static public void math_erf()
         {
@@ -115,7 +116,7 @@ namespace SelteTec {
                 v = v + (z/erfFacConstants[i]);
             }
 
-            a = v * 2 / Math.PI;
+            a = v * 2 / Math.Sqrt(Math.PI);
             
             RETURN(a);
         }
@@ -513,9 +514,11 @@ namespace SelteTec {
             }
         }
         
+        static readonly DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
         /// <summary>
-        /// Times are whole seconds counted from DateTime.MinValue (year 1), not from 1970. Fields
-        /// with no counterpart are 0. If the call fails, the result is an empty dict.
+        /// Times are whole seconds counted from 1970. Fields with no counterpart are 0. If the call
+        /// fails, the result is an empty dict.
         /// </summary>
         static public void os_stat()
         {
@@ -533,9 +536,9 @@ namespace SelteTec {
                     d.setValue("st_uid", 0);
                     d.setValue("st_gid", 0);
                     d.setValue("st_size", 0);
-                    d.setValue("st_atime", (int)(e.LastAccessTimeUtc.Ticks / TimeSpan.TicksPerSecond));
-                    d.setValue("st_mtime", (int)(e.LastWriteTimeUtc.Ticks / TimeSpan.TicksPerSecond));
-                    d.setValue("st_ctime", (int)(e.CreationTimeUtc.Ticks / TimeSpan.TicksPerSecond));
+                    d.setValue("st_atime", (int)(e.LastAccessTimeUtc - epoch).TotalSeconds);
+                    d.setValue("st_mtime", (int)(e.LastWriteTimeUtc - epoch).TotalSeconds);
+                    d.setValue("st_ctime", (int)(e.CreationTimeUtc - epoch).TotalSeconds);
                     d.setValue("st_rdev", 0);
                 }
                 else {
@@ -548,9 +551,9 @@ namespace SelteTec {
                     d.setValue("st_uid", 0);
                     d.setValue("st_gid", 0);
                     d.setValue("st_size", (double)f.Length);
-                    d.setValue("st_atime", (int)(f.LastAccessTimeUtc.Ticks / TimeSpan.TicksPerSecond));
-                    d.setValue("st_mtime", (int)(f.LastWriteTimeUtc.Ticks / TimeSpan.TicksPerSecond));
-                    d.setValue("st_ctime", (int)(f.CreationTimeUtc.Ticks / TimeSpan.TicksPerSecond));
+                    d.setValue("st_atime", (int)(f.LastAccessTimeUtc - epoch).TotalSeconds);
+                    d.setValue("st_mtime", (int)(f.LastWriteTimeUtc - epoch).TotalSeconds);
+                    d.setValue("st_ctime", (int)(f.CreationTimeUtc - epoch).TotalSeconds);
                     d.setValue("st_rdev", 0);
                 }
             }
@@ -560,8 +563,17 @@ namespace SelteTec {
             Statement.rValue.setDict(d);
         }
 
+        /// <summary>
+        /// Sets a file's access and modification times from [atime, mtime] in seconds since 1970,
+        /// or to the current time when times is None.
+        /// </summary>
         static public void os_utime()
         {
+            string s = GET_S1();
+            PDList t = GET_R2().asList();
+
+            File.SetLastAccessTimeUtc(s, t == null ? DateTime.UtcNow : epoch.AddSeconds(Convert.ToDouble(t.getValue(0))));
+            File.SetLastWriteTimeUtc(s, t == null ? DateTime.UtcNow : epoch.AddSeconds(Convert.ToDouble(t.getValue(1))));
         }
 
         static public void os_getenv()
@@ -896,7 +908,6 @@ namespace SelteTec {
             bool msb = false;
 
             int m = 0;
-            int n = 1;
             
             int fl = fmt.Length;
             // Packing stops at the end of the format or the end of the list, whichever comes
@@ -927,10 +938,12 @@ namespace SelteTec {
                     if ((m -= 1) > 0) --i;
                     break;
 
-                  // For 's' the count is a byte length, not a repeat count. The string is copied,
-                  // and the rest of the field up to the count is filled with zeros.
+                  // For 's' the count is a byte length, not a repeat count (none is 1). The string
+                  // is copied up to the count, and the rest of the field is filled with zeros.
                   case 's':
                     ss = pl.getValue(s++) as string;
+                    if (m <= 0) m = 1;
+                    if (ss.Length > m) ss = ss.Substring(0, m);
                     Array.Copy(BiFunc.asciiEncoding.GetBytes(ss), 0, dest, p, ss.Length);
                     p += ss.Length;
                     m -= ss.Length;
@@ -1074,11 +1087,9 @@ namespace SelteTec {
                 if ((c >= '0') && (c <= '9')) {
                     if (m <= 0) {
                         m = 0;
-                        n = 1;
                     }
 
-                    m = m + ((c - '0') * n);
-                    n *= 10;
+                    m = m * 10 + (c - '0');
                 }
             }
 
@@ -1108,7 +1119,6 @@ namespace SelteTec {
             bool msb = false;
 
             int m = 0;
-            int n = 1;
 
             for (int i = 0; (i < fl) && (s < sl); i++) {
                 char c = fmt[i];
@@ -1145,7 +1155,7 @@ namespace SelteTec {
                   case '?':
                   case 'b':
                   case 'B':
-                    tl.append((int)src[s++]);
+                    tl.append(c == 'b' ? (sbyte)src[s++] : (int)src[s++]);
                     if ((m -= 1) > 0) --i;
                     break;
 
@@ -1158,7 +1168,7 @@ namespace SelteTec {
                         src[s + 1] = t;
                     }
 
-                    tl.append((int)BitConverter.ToInt16(src, s));
+                    tl.append(c == 'H' ? BitConverter.ToUInt16(src, s) : (int)BitConverter.ToInt16(src, s));
 
                     s += 2;
                     if ((m -= 1) > 0) --i;
@@ -1269,11 +1279,9 @@ namespace SelteTec {
                 if ((c >= '0') && (c <= '9')) {
                     if (m <= 0) {
                         m = 0;
-                        n = 1;
                     }
 
-                    m = m + ((c - '0') * n);
-                    n *= 10;
+                    m = m * 10 + (c - '0');
                 }
             }
 
@@ -1291,7 +1299,6 @@ namespace SelteTec {
             int fl = fmt.Length;
             int total = 0;
             int m = 0;
-            int n = 1;
 
             for (int i = 0; i < fl; i++) {
                 char c = fmt[i];
@@ -1342,11 +1349,9 @@ namespace SelteTec {
                 if ((c >= '0') && (c <= '9')) {
                     if (m <= 0) {
                         m = 0;
-                        n = 1;
                     }
 
-                    m = m + ((c - '0') * n);
-                    n *= 10;
+                    m = m * 10 + (c - '0');
                 }
             }
 
@@ -1565,7 +1570,7 @@ namespace SelteTec {
         {
             if (firstCalcTZ) {
                 dtIndex = Statement.getClassFromToken("datetime");
-                curTZOffset = (DateTime.Now - DateTime.UtcNow).Ticks / 10000.0;
+                curTZOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMilliseconds;
                 firstCalcTZ = false;
             }
 
@@ -1706,27 +1711,31 @@ namespace SelteTec {
             tInst = GET_R1().asInst();
             string fmt = GET_S2();
             
-            // "%%" is first hidden behind a placeholder so the replacements below cannot turn
-            // "%%d" into a day field. Afterwards it is restored as a single '%'.
-            fmt = fmt.Replace("%%", "\x01");
+            // The codes become DateTime.ToString format fields; everything else, and the '%' that
+            // "%%" gives, is escaped so that it is copied as it is.
+            StringBuilder sb = new StringBuilder();
 
-            foreach (string k in replStrftime.Keys) {
-                fmt = fmt.Replace(k, replStrftime[k]);
+            for (int i = 0; i < fmt.Length; i++) {
+                string k = fmt.Substring(i, Math.Min(2, fmt.Length - i));
+
+                if (replStrftime.ContainsKey(k)) {
+                    sb.Append(replStrftime[k]);
+                    i++;
+                }
+                else {
+                    sb.Append('\\').Append(fmt[k == "%%" ? ++i : i]);
+                }
             }
 
-            fmt = fmt.Replace("\x01", "%");
             int year = GET_INST_I(0);
             int month = GET_INST_I(1);
             int day = GET_INST_I(2);
             int hour = GET_INST_I(3);
             int minute = GET_INST_I(4);
             int second = GET_INST_I(5);
-            // Everything in fmt other than the replaced codes also goes to DateTime.ToString as a
-            // custom format. Letters such as 'd' or 'y' that appear outside a '%' code are
-            // therefore treated as format fields as well.
-            System.DateTime d = new System.DateTime(year, month, day, hour, minute, second);
+            System.DateTime d = new System.DateTime(year, month, day, hour, minute, second).AddTicks((long)(GET_INST_F(6) * 10));
             
-            Statement.rValue.setString(d.ToString(fmt));
+            Statement.rValue.setString(d.ToString(sb.ToString()));
         }
 
 

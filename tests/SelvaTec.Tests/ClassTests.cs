@@ -87,7 +87,9 @@ def main():
     print(u.year, u.month, u.day, u.hour, u.minute, u.second)
     n = datetime.datetime.now()
     print(n.year)
+    f = datetime.datetime.fromtimestamp(1709214330)
+    print(f.second, f.microsecond, datetime.datetime(2024, 1, 1, 0, 0, 0, 123456).strftime(""Today is %A %f 100%%""))
 ");
-        Assert.Equal("1710498605 4 Fri Mar 15 10:30:05 2024 2024-03-15 10:30:05\n2024 3 15 10 30 5\n" + System.DateTime.Now.Year + "\n", output);
+        Assert.Equal("1710498605 4 Fri Mar 15 10:30:05 2024 2024-03-15 10:30:05\n2024 3 15 10 30 5\n" + System.DateTime.Now.Year + "\n30 0 Today is Monday 123456 100%\n", output);
     }
 }

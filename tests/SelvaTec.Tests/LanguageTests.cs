@@ -72,7 +72,7 @@ def main():
 def main():
     s = ""  Hello World  "".strip()
     print(s[0], s[-1], s[1:5], s[::-2], len(s), s.lower(), s.upper(), s.find(""World""), s.count(""o""))
-    print(""-"".join(s.split("" "")), s.replace(""l"", ""L"", 2), s.startswith(""He""), s.isdigit())
+    print(""-"".join(s.split("" "")), s.replace(""l"", ""L"", 2), s.startswith(""He""), s.isdigit(), ""abcabc"".rfind(""a"", 0, 3))
     l = [3, 1, 2]
     l.append(5)
     l.insert(0, 9)
@@ -84,7 +84,7 @@ def main():
     d.update({""e"": 5})
     print(d[""c""], len(d), d.get(""z"", 0), d.has_key(""e""), len(d.keys()))
 ");
-        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0\n4 1 5 3 1 1 0\n3 4 0 1 4\n", output);
+        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0 0\n4 1 5 3 1 1 0\n3 4 0 1 4\n", output);
     }
 
     [Fact]
@@ -103,26 +103,34 @@ def main():
     g = open(""" + path + @""")
     print(g.read(3))
     g.close()
+    a = open(""" + path + @""", ""a+"")
+    a.write(""!"")
+    a.seek(0, 0)
+    print(a.read())
 ");
-        Assert.Equal("hello 5\nfile\n\nhel\n", output);
+        Assert.Equal("hello 5\nfile\n\nhel\nhello file\n!\n", output);
     }
 
     [Fact]
     public void MathOsAndStructModules()
     {
+        string dir = Script.dir.Replace("\\", "/");
         string output = Script.run(@"
 import math
 import os
 import struct
 
 def main():
-    print(math.sqrt(2.25), math.floor(2.7), math.log(8, 2), math.factorial(5), math.atan2(0, 1))
+    print(math.sqrt(2.25), math.floor(2.7), math.log(8, 2), math.factorial(5), math.atan2(0, 1), math.fmod(5, 3), math.erf(0.5))
     print(os.path.join(""a"", ""b""), os.path.basename(""x/y.txt""), os.path.split(""x/y.txt"")[0])
     print(os.path.isdir(os.getcwd()), os.getenv(""SELVATEC_UNSET"", ""dflt""))
+    os.utime(""" + dir + @""", [1000000000, 1000000000])
+    print(os.stat(""" + dir + @""")[""st_mtime""])
     s = struct.packItems(""<hI"", [258, 65536])
-    print(len(s), struct.calcsize(""<hI""), struct.unpack(""<hI"", s)[1])
+    print(len(s), struct.calcsize(""<hI""), struct.unpack(""<hI"", s)[1], struct.calcsize(""10h""))
+    print(struct.unpack(""Hb"", struct.packItems(""Hb"", [65535, -1])), struct.unpack(""2sh"", struct.packItems(""2sh"", [""abcd"", 1])))
 ");
-        Assert.Equal("1.5 2 3 120 0\na/b y.txt x\n1 dflt\n6 6 65536\n", output.Replace('\\', '/'));
+        Assert.Equal("1.5 2 3 120 0 2 0.52049987781304\na/b y.txt x\n1 dflt\n1000000000\n6 6 65536 20\n[ 65535,-1] [ ab,1]\n", output.Replace('\\', '/'));
     }
 
     [Fact]
