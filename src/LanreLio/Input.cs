@@ -436,8 +436,8 @@ namespace LanreLio
 
         /// <summary>
         /// Each row is [value, tap increment, extent, listIndex] and applies to every profile with
-        /// that listIndex. Setting lastDep to 1 - v means a written press is not counted again as a
-        /// new tap by the next readInputs.
+        /// that listIndex. Setting lastDep to v means a written press is not counted again as a new
+        /// tap by the next readInputs.
         /// </summary>
         public static void Input_writeInputs ()
         {
@@ -459,7 +459,7 @@ namespace LanreLio
                         {
                             keyDownStatus[isp.subIndex] = v;
                             isp.lastTapCount += tapAdd;
-                            isp.lastDep = 1 - v;
+                            isp.lastDep = v;
                         }
                         else if (dp.t == InputDeviceProfile.IDTypes.MOUSE)
                         {
@@ -485,7 +485,7 @@ namespace LanreLio
                             {
                                 dp.buttonDown[isp.subIndex - 3] = v;
                                 isp.lastTapCount += tapAdd;
-                                isp.lastDep = 1 - v;
+                                isp.lastDep = v;
                             }
                         }
                         else if (dp.t == InputDeviceProfile.IDTypes.CONTROLLER)
@@ -514,13 +514,13 @@ namespace LanreLio
                                 else
                                     dp.povDY[0] = v2;
                                 isp.lastTapCount += tapAdd;
-                                isp.lastDep = 1 - spH;
+                                isp.lastDep = spH;
                             }
                             else
                             {
                                 dp.buttonDown[isp.subIndex - 7] = v;
                                 isp.lastTapCount += tapAdd;
-                                isp.lastDep = 1 - v;
+                                isp.lastDep = v;
                             }
                         }
                     }

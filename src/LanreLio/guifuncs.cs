@@ -607,12 +607,14 @@ namespace LanreLio
 
         /// <summary>
         /// Like setTrackedGlobal, but it resolves the class by name in any namespace first. An
-        /// unknown member name is silently ignored.
+        /// unknown class or member name is silently ignored.
         /// </summary>
         public static void setTrackedStaticVar(string className, string nm, Object val)
         {
             int cli = KW.tokenFromStr(className);
             cli = Statement.getClassFromTokenAnyNS(cli);
+            if (cli < 0)
+                return;
             int t = KW.tokenFromStr(nm);
             int vi = ClassDef.classDefs[cli].staticMemberVarNames.IndexOf(t);
             if (vi != -1)
@@ -711,7 +713,7 @@ namespace LanreLio
             // render for a later replay.
             int renderEach = GET_I1();
             Statement.rValue.typeID = 14;
-            Statement.rValue.o = activeDrawList;
+            Statement.rValue.o = new List<GUIDrawListItem>(activeDrawList);
             if (renderEach != 0)
             {
                 drawingRequired = true;
@@ -1583,13 +1585,13 @@ namespace LanreLio
                 d3dDevice.OutputMerger.SetRenderTargets(1, rtvSeq, null);
                 perspectiveMatrix = Matrix.PerspectiveFovLH(((float)Math.PI) * 0.25f, (float)SURFW / (float)SURFH, 0.1f, 100.0f);
                 // resize globals, statics
-                double x = (double)GUI.getTrackedGlobal("defaultZoom") * rs;
+                double x = (double)(GUI.getTrackedGlobal("defaultZoom") ?? 1.0) * rs;
                 GUI.setTrackedGlobal("ACTSURFW", SURFW);
                 GUI.setTrackedGlobal("ACTSURFH", SURFH);
                 GUI.setTrackedGlobal("SX", (double)SURFW / 800.0);
                 GUI.setTrackedGlobal("SY", (double)SURFH / 600.0);
                 GUI.setTrackedGlobal("defaultZoom", x);
-                GUI.setTrackedGlobal("minZoom", (double)GUI.getTrackedGlobal("minZoom") * rs);
+                GUI.setTrackedGlobal("minZoom", (double)(GUI.getTrackedGlobal("minZoom") ?? 0.0) * rs);
                 GUI.setTrackedStaticVar("Disp", "gHalfWidth", (int)(SURFW>>1));
                 GUI.setTrackedStaticVar("Disp", "gHalfHeight", (int)(SURFH>>1));
                 GUI.setTrackedStaticVar("Disp", "gZoom", x);
@@ -2179,6 +2181,13 @@ namespace LanreLio
                             // by default.
                             worldProj.Transpose();
                             d3dDevice.UpdateSubresource(ref worldProj, cBufferView, 0, 0, 0); //-- initial buffer setup 
+                        }
+                        break;
+                    // Sprites queued so far are drawn with the view they were queued under.
+                    case GUIDrawListItem.DrawListType.DLT_SPRITE_TRANSFORM:
+                        {
+                            drawBatchedSprites();
+                            spViewMatrix = (Matrix)dli.misc;
                         }
                         break;
                     case GUIDrawListItem.DrawListType.DLT_PERSPECTIVE:

@@ -44,13 +44,15 @@ namespace SelvaTec
             appFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             iniPath = System.IO.Path.Combine(appFolderPath, "SELVATEC.INI");
             crashDumpPath = System.IO.Path.Combine(appFolderPath, "selvatec_crash_dump.txt");
+            // a new account may not have the folder yet, and saveINI and the crash dump write there
+            Directory.CreateDirectory(appFolderPath);
             if (!File.Exists(iniPath))
             {
                 // The paths are already set, so saveINI can still create the file.
                 return false;
             }
-            // Splitting on '\n' leaves the '\r' that saveINI writes, and Trim removes it.
-            string[] lines = File.ReadAllText(iniPath).Split('\n');
+            // Splitting on '\r' and '\n' drops the '\r' that saveINI writes, so "KEY=" stays one part.
+            string[] lines = File.ReadAllText(iniPath).Split('\r', '\n');
             foreach (string line in lines)
             {
                 // Empty parts are dropped, so "KEY=" gives one part and is skipped, while

@@ -111,6 +111,8 @@ namespace SelvaTec
             try
             {
                 Statement.start(compileOrLoad(path));
+                // the script's size globals and Disp's centre get the window's size at start
+                GUI.resizeResources();
             }
             catch (Exception e) when (e is CompileError || e is IOException)
             {
@@ -130,12 +132,12 @@ namespace SelvaTec
             };
             form.MouseDown += (s, e) =>
             {
-                Input.mDownStatus[button(e.Button)] = 1;
+                held(e.Button | Control.MouseButtons);
                 Input.recvMDown = true;
             };
             form.MouseUp += (s, e) =>
             {
-                Input.mDownStatus[button(e.Button)] = 0;
+                held(Control.MouseButtons);
                 Input.recvMUp = true;
             };
             form.MouseWheel += (s, e) =>
@@ -167,16 +169,16 @@ namespace SelvaTec
             return Statement.exitCode;
         }
 
-        static int button(MouseButtons b)
+        static readonly MouseButtons[] buttons = { MouseButtons.Left, MouseButtons.Right, MouseButtons.Middle, MouseButtons.XButton1, MouseButtons.XButton2 };
+
+        /// <summary>
+        /// Records the buttons held. Under Mono a mouse event's Button holds every button held
+        /// then, and on a release Control.MouseButtons holds those still held.
+        /// </summary>
+        static void held(MouseButtons b)
         {
-            switch (b)
-            {
-                case MouseButtons.Right: return 1;
-                case MouseButtons.Middle: return 2;
-                case MouseButtons.XButton1: return 3;
-                case MouseButtons.XButton2: return 4;
-            }
-            return 0;
+            for (int i = 0; i < buttons.Length; i++)
+                Input.mDownStatus[i] = (b & buttons[i]) != 0 ? 1 : 0;
         }
 
         /// <summary>

@@ -36,6 +36,26 @@ public class GUITests
             Assert.Equal(0xFF0000FFu, pixel(12, 22)); // red in ABGR
             Assert.Equal(0u, pixel(15, 22));
             Assert.Equal(0xFF00FF00u, pixel(60, 60));
+            // a draw list that endDrawing(0) handed back is replayed, and a sprite transform reaches the sprite view
+            call("GUI", "startDrawing", (object)null);
+            call("GUI", "clearPrimitivePlaceholder");
+            call("GUI", "drawFillRect", 0, 0, 4, 4, 0xFF0000);
+            call("GUI", "endDrawing", 0);
+            call("GUI", "startDrawing", Statement.rValue.o);
+            call("GUI", "drawLine", 0, 10, 5, 10, 0xFFFFFF);
+            PDList row = new PDList();
+            for (int i = 0; i < 4; i++)
+                row.append(2.0);
+            PDList m = new PDList();
+            for (int i = 0; i < 4; i++)
+                m.append(row);
+            call("GUI", "setSprite3DTransform", m);
+            call("GUI", "endDrawing", 1);
+            GUI.processDrawing();
+            Assert.Equal(0xFF0000FFu, pixel(1, 1));
+            Assert.Equal(0u, pixel(12, 22));
+            Assert.Equal(0xFFFFFFFFu, pixel(2, 10));
+            Assert.Equal(2.0f, GUI.spViewMatrix.M43);
             GUI.shutDown();
         }
     }

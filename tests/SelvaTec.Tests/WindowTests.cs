@@ -26,7 +26,21 @@ public class WindowTests
     [Fact]
     public void FramesAreDrawnAndTheWindowKeepsItsPlacement()
     {
-        File.WriteAllText(Path.Combine(Script.dir, "SELVATEC.INI"), "WINDOW_X=10\r\nWINDOW_Y=20\r\nWINDOW_WIDTH=640\r\nWINDOW_HEIGHT=480\r\n");
+        // a new account's settings folder does not exist yet
+        string fresh = Path.Combine(Script.dir, "fresh");
+        if (Directory.Exists(fresh))
+            Directory.Delete(fresh, true);
+        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", fresh);
+        try
+        {
+            Assert.Equal(0, Script.run("def main():\n    pass\n", out _));
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Script.dir);
+        }
+        Assert.True(File.Exists(Path.Combine(fresh, "SELVATEC.INI")));
+        File.WriteAllText(Path.Combine(Script.dir, "SELVATEC.INI"), "WINDOW_X=10\r\nWINDOW_Y=20\r\nWINDOW_WIDTH=640\r\nWINDOW_HEIGHT=480\r\nFULLSCREEN=\r\n");
         uint seen = 0;
         Timer t = new Timer { Interval = 50 };
         t.Tick += (s, e) => { if (seen == 0 && GUI.pPrimitiveBuffer != null) seen = GUITests.pixel(12, 12); };
@@ -43,9 +57,11 @@ def main():
         GUI.drawPolyline([0, 50, 100], [300, 350, 300], 0xFFFFFF)
         GUI.drawPolygon([300, 350, 400], [300, 250, 300], 0xFFFF00)
         GUI.endDrawing(1)
+    print(ACTSURFW, SX == ACTSURFW / 800.0, GUI.Disp.gHalfWidth * 2 - ACTSURFW)
 ", out output, "draw.pd");
         t.Stop();
         Assert.Equal(0, code);
+        Assert.Equal(GUI.SURFW + " 1 0\n", output);
         Assert.InRange(GUI.SURFW, 600, 640); // the client area of a 640 pixel wide window
         Assert.Equal(0xFF0000FFu, seen);
         string ini = File.ReadAllText(Path.Combine(Script.dir, "SELVATEC.INI"));
@@ -72,21 +88,24 @@ def main():
             keys += Input.keyCode2Char(k[0], k[1])
         taps = Input.readInputs(0)[0][1]
         frame += 1
-    print(keys, taps)
+    Input.writeInputs(0, [[1, 1, 0, 0]])
+    print(keys, taps, Input.readInputs(0)[0][1])
 ", out output, "keys.pd");
-        Assert.Equal("abc 1\n", output);
+        Assert.Equal("abc 1 2\n", output);
     }
 
     [Fact]
     public void MouseClickCallsTheScriptBack()
     {
-        after(700, () => xdotool("search --sync --name mouse.pd mousemove --window %1 30 40 click 1"));
+        after(700, () => xdotool("search --sync --name mouse.pd mousemove --window %1 30 40 click 1 sleep 0.3 mousedown 1 sleep 0.3 mousedown 3 sleep 0.3 mouseup 3 sleep 0.3 mouseup 1"));
         string output;
         Script.run(header + @"
 clicked = 0
 
 def onPress(ctrl, value):
     global clicked
+    if clicked:
+        return
     clicked = 1
     m = Input.readMouseInfo()
     print(""pressed"", ctrl, value, m[0], m[1])
@@ -94,11 +113,16 @@ def onPress(ctrl, value):
 def main():
     Input.setMousePressedCallback(onPress)
     frame = 0
-    while frame < 600 and not clicked:
+    buttons = [0]
+    while frame < 600 and not (3 in buttons and buttons[-1] == 0):
         GUI.startDrawing()
         GUI.endDrawing(1)
+        b = Input.readMouseInfo()[2]
+        if clicked and b != buttons[-1]:
+            buttons.append(b)
         frame += 1
+    print(buttons[-4:])
 ", out output, "mouse.pd");
-        Assert.Equal("pressed None 0 30 40\n", output);
+        Assert.Equal("pressed None 0 30 40\n[ 1,3,1,0]\n", output);
     }
 }
