@@ -473,43 +473,51 @@ namespace LanreLio {
                     ComboBox cb2 = c as ComboBox;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
-                    // The handler is attached again on every registration. After N registrations
-                    // it runs N times per change, and each run queues the first entry.
+                    // The handler is detached first, so that it stays attached once however often
+                    // the control is registered; it queues the control's first entry.
+                    cb2.SelectedIndexChanged -= bulkComboHandler;
                     cb2.SelectedIndexChanged += bulkComboHandler;
                 } else if (c is ListBox) {
                     ListBox lb = c as ListBox;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    lb.SelectedIndexChanged -= bulkListHandler;
                     lb.SelectedIndexChanged += bulkListHandler;
                 } else if (c is CheckBox) {
                     CheckBox cb2 = c as CheckBox;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    cb2.CheckedChanged -= bulkCheckHandler;
                     cb2.CheckedChanged += bulkCheckHandler;
                 } else if (c is RadioButton) {
                     RadioButton rb = c as RadioButton;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    rb.CheckedChanged -= bulkRadioHandler;
                     rb.CheckedChanged += bulkRadioHandler;
                 } else if (c is TrackBar) {
                     TrackBar tb = c as TrackBar;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    tb.ValueChanged -= bulkTrackBarHandler;
                     tb.ValueChanged += bulkTrackBarHandler;
                 } else if (c is ScrollBar) {
                     ScrollBar sb = c as ScrollBar;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    sb.ValueChanged -= bulkScrollBarHandler;
                     sb.ValueChanged += bulkScrollBarHandler;
                 } else if (c is TextBox) {
                     TextBox tb = c as TextBox;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    tb.TextChanged -= bulkTextBoxHandler;
                     tb.TextChanged += bulkTextBoxHandler;
                 } else if (c is Button) {
                     Button b = c as Button;
                     regCallables.Add(cb);
                     regCallCtrls.Add(c);
+                    b.Click -= bulkButtonHandler;
                     b.Click += bulkButtonHandler;
                 }
             }
@@ -542,7 +550,7 @@ namespace LanreLio {
         /// </summary>
         public static void loadResource(string rName, string resPrefix, Stream st, int stLen) {
             string n = rName.ToUpper();
-            if (n.EndsWith(".PNG") || n.EndsWith(".JPG") || n.EndsWith(".JEPG") || n.EndsWith(".GIF") || n.EndsWith(".BMP")) {
+            if (n.EndsWith(".PNG") || n.EndsWith(".JPG") || n.EndsWith(".JPEG") || n.EndsWith(".GIF") || n.EndsWith(".BMP")) {
                 loadImageFromStream(rName, st);
             } else if (n.EndsWith(".WAV") || n.EndsWith(".MP3") || n.EndsWith(".OGG") || n.EndsWith(".WMA") || n.EndsWith(".MID") || n.EndsWith(".MIDI") || n.EndsWith(".MOD")) {
                 loadAudioFromStream(rName, st, stLen);
@@ -654,16 +662,17 @@ namespace LanreLio {
                 byte[] junk = head;
 
                 // A fmt chunk longer than 16 bytes carries extra bytes; skipping them lands on the
-                // next chunk id.
-                if (fmtSize > 16) { st.Seek(fmtSize - 16, SeekOrigin.Current); }
+                // next chunk id. Bytes are skipped by reading them, since a zip entry cannot seek.
+                if (fmtSize > 16) { new BinaryReader(st).ReadBytes(fmtSize - 16); }
 
                 st.Read(junk, 0, 4); // Read in data or LIST chunk
-                // Skips any chunks before "data". The loop only ends on a "data" id, and it
-                // assumes each Read returns the full 4 bytes.
+                // Skips any chunks before "data". The loop ends on a "data" id, or fails at the end
+                // of the stream, and it assumes each Read returns the full 4 bytes.
                 while (BiFunc.asciiEncoding.GetString(junk, 0, 4) != "data") {
-                    st.Read(junk, 0, 4); // Read in chunk size
+                    if (st.Read(junk, 0, 4) < 4) // Read in chunk size
+                        throw new EndOfStreamException();
                     int skip = BitConverter.ToInt32(junk, 0);
-                    st.Seek(skip, SeekOrigin.Current);  // Seek past a possible LIST chunk
+                    new BinaryReader(st).ReadBytes(skip);  // Skip a possible LIST chunk
                     st.Read(junk, 0, 4); // Read in next data or LIST chunk
                 }
 

@@ -345,8 +345,9 @@ public class Fx {
 		}
 		// Inverse of volume_table: log2(linear)*5 + 50. For example, 0.5 gives 45 and 1/32 gives
 		// 25. The result is truncated and clipped, so it is only an approximate index for values
-		// between table steps.
-		stagedVolumePos = (int)clipVal((Math.Log(stagedVolumeLinear)/0.69314718*5.0 + 50), 0, 50);
+		// between table steps; the small addition keeps a table level's rounding error from
+		// truncating it one step low.
+		stagedVolumePos = (int)clipVal((Math.Log(stagedVolumeLinear, 2)*5.0 + 50 + 1e-9), 0, 50);
 	}
 	public static double convertVolume(VolMeasures vm) {
 		if (vm == VolMeasures.VM_ZPLAY) return stagedVolumePos;
@@ -1400,7 +1401,7 @@ public class Fx {
 				v1 = samples[loi + 1];
 			}
 			else {
-				v0 = samples[sampleLen - 1];
+				v0 = loi < sampleLen ? samples[sampleLen - 1] : 0;
 				v1 = 0;
 			}
 			v0 = ((v1 - v0) * (samplePos - loi) + v0) * baseVolMultiplier;;

@@ -44,6 +44,9 @@ public class PlayTests
     Play.setTempo(300, 0, 1)
     Play.setVolume(0.8, 0, 0, 1)
     print(Play.getTempo(0), Play.getVolume(1, 0))
+    Play.setVolume(25, 2, 3)
+    Play.adjustVolume(3, 1, 2)
+    print(Play.getVolume(3, 2))
     frame = 0
     while Play.isAnyChannelPlaying() and frame < 300:
         wait(1)
@@ -58,7 +61,7 @@ public class PlayTests
     print(Play.isAnyChannelPlaying())
     wait(100)
 ", out output);
-        Assert.Equal("1 1 1\n300 0.8\n0 0 1\n1\n0\n", output);
+        Assert.Equal("1 1 1\n300 0.8\n26\n0 0 1\n1\n0\n", output);
         Assert.True(loudest > 1000, "loudest " + loudest);
         Assert.Equal(0, peak(Play.dsSecondaryBuf.Contents));
     }
@@ -75,5 +78,14 @@ public class PlayTests
 ", out output);
         Assert.Equal("5 1\n0\n", output);
         Assert.True(loudest > 1000, "loudest " + loudest);
+        // a percussion note longer than its sample fades out after it
+        loudest = run(@"
+    Play.setPercussionInstrument(0, ""tone"")
+    Play.playSingle(""Z00U60:W0"", 0)
+    wait(90)
+    phase = 1
+    wait(10)
+", out output);
+        Assert.Equal(0, loudest);
     }
 }

@@ -55,8 +55,9 @@ public class ResTests
     [Fact]
     public void AudioLoadedAsAnInstrument()
     {
-        Assert.Equal("1\n", res("    Res.loadAudio(\"tone.wav\", \"\", \"tone\")\n    print(Res.get(\"tone\") != None)\n"));
+        Assert.Equal("1 1\n", res("    Res.loadAudio(\"tone.wav\", \"\", \"tone\")\n    Res.loadAudio(\"list.wav\", \"\", \"list\")\n    print(Res.get(\"tone\") != None, Res.get(\"list\") != None)\n"));
         Assert.EndsWith("Audio format invalid\n", res("    Res.loadAudio(\"nothing.wav\", \"\", \"x\")\n"));
+        Assert.Equal("caught\n", res("    try:\n        Res.loadAudio(\"nodata.wav\", \"\", \"cut\")\n    except IOError:\n        print(\"caught\")\n"));
     }
 
     [Fact]
@@ -100,9 +101,9 @@ public class ResTests
     [Fact]
     public void ZipLoadsEveryKindWithItsPrefix()
     {
-        Assert.Equal("1 32 1 1\n", res(@"
+        Assert.Equal("1 32 1 1 1 1\n", res(@"
     Res.loadFromZip(""pack.zip"", ""p_"")
-    print(Res.get(""p_hero.png"") != None, Res.get(""p_STAND"").WIDTH, Res.getTimeLine(""p_HERO_IDLE"") != None, Res.get(""p_data.json"")[""level""])
+    print(Res.get(""p_hero.png"") != None, Res.get(""p_STAND"").WIDTH, Res.getTimeLine(""p_HERO_IDLE"") != None, Res.get(""p_data.json"")[""level""], Res.get(""p_hero.jpeg"") != None, Res.get(""p_list.wav"") != None)
 "));
         Assert.EndsWith("ZIP archive invalid\n", res("    Res.loadFromZip(\"note.txt\", \"n_\")\n"));
     }
@@ -152,6 +153,8 @@ def main():
     print(DOM.getText(t), DOM.getVal(c), DOM.getText(c), DOM.getVal(k), len(DOM.getSubElementsByName(""s"")))
     DOM.setChangeCallback(t, changed)
     DOM.setChangeCallback(c, changed)
+    DOM.setChangeCallback(k, changed)
+    DOM.setChangeCallback(k, 0)
     DOM.setChangeCallback(k, changed)
     DOM.setText(t, ""Ann"")
     DOM.setVal(c, 2)
