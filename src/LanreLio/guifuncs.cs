@@ -2160,20 +2160,18 @@ namespace LanreLio
                             translateMatrix.M41=(float)(-dli.x);
                             translateMatrix.M42 = (float)(-dli.y);
                             translateMatrix.M43 = (float)(-dli.z);
-                            // The rotation is turned into a bearing from +PI/2, and the item is
-                            // changed in place. Replaying a saved draw list therefore applies this
-                            // conversion again.
-                            dli.rot = (float)((Math.PI / 2.0) - dli.rot);
+                            // The rotation is turned into a bearing from +PI/2.
+                            float rot = (float)((Math.PI / 2.0) - dli.rot);
                             rotationMatrix = Matrix.Identity;
-                            rotationMatrix.M11 = (float)(Math.Cos(dli.sy) * Math.Cos(dli.rot) + Math.Sin(dli.sy) * Math.Sin(dli.rot) * Math.Sin(dli.sx));
-                            rotationMatrix.M12 = (float)(Math.Sin(dli.sy) * Math.Cos(dli.rot) - Math.Cos(dli.sy) * Math.Sin(dli.rot) * Math.Sin(dli.sx));
-                            rotationMatrix.M13 = (float)(Math.Sin(dli.rot) * Math.Cos(dli.sx));
+                            rotationMatrix.M11 = (float)(Math.Cos(dli.sy) * Math.Cos(rot) + Math.Sin(dli.sy) * Math.Sin(rot) * Math.Sin(dli.sx));
+                            rotationMatrix.M12 = (float)(Math.Sin(dli.sy) * Math.Cos(rot) - Math.Cos(dli.sy) * Math.Sin(rot) * Math.Sin(dli.sx));
+                            rotationMatrix.M13 = (float)(Math.Sin(rot) * Math.Cos(dli.sx));
                             rotationMatrix.M21 = (float)(-Math.Sin(dli.sy) * Math.Cos(dli.sx));
                             rotationMatrix.M22 = (float)(Math.Cos(dli.sy) * Math.Cos(dli.sx));
                             rotationMatrix.M23 = (float)(Math.Sin(dli.sx));
-                            rotationMatrix.M31 = (float)(-Math.Cos(dli.sy) * Math.Sin(dli.rot) + Math.Sin(dli.sy) * Math.Cos(dli.rot) * Math.Sin(dli.sx));
-                            rotationMatrix.M32 = (float)(-Math.Sin(dli.sy) * Math.Sin(dli.rot) - Math.Cos(dli.sy) * Math.Cos(dli.rot) * Math.Sin(dli.sx));
-                            rotationMatrix.M33 = (float)(Math.Cos(dli.rot) * Math.Cos(dli.sx));
+                            rotationMatrix.M31 = (float)(-Math.Cos(dli.sy) * Math.Sin(rot) + Math.Sin(dli.sy) * Math.Cos(rot) * Math.Sin(dli.sx));
+                            rotationMatrix.M32 = (float)(-Math.Sin(dli.sy) * Math.Sin(rot) - Math.Cos(dli.sy) * Math.Cos(rot) * Math.Sin(dli.sx));
+                            rotationMatrix.M33 = (float)(Math.Cos(rot) * Math.Cos(dli.sx));
 
                             viewMatrix = Matrix.Multiply(translateMatrix, rotationMatrix);
                             worldProj = Matrix.Multiply(viewMatrix, perspectiveMatrix);

@@ -277,9 +277,8 @@ namespace SelteTec
             l.Sort(itemComparer);
         }
         /// <summary>
-        /// Ints and doubles are compared after the double is truncated to int, so 2 and 2.7 compare
-        /// equal. Two doubles never return 0, even when they are equal. Any other pairing of types
-        /// compares equal.
+        /// Ints and doubles are compared by their numeric values. Two doubles never return 0, even
+        /// when they are equal. Any other pairing of types compares equal.
         /// </summary>
         public static int itemComparer(Object o1, Object o2)
         { // returns negative if 01<02, 0 if 01==02, positive if o1>o2
@@ -288,7 +287,7 @@ namespace SelteTec
                 if (o2 is int)
                     return (int)o1 - (int)o2;
                 else if (o2 is double)
-                    return (int)o1 - (int)(double)o2;
+                    return ((double)(int)o1).CompareTo((double)o2);
             }
             else if (o1 is double)
             {
@@ -299,7 +298,7 @@ namespace SelteTec
                     return 1;
                 }
                 else if (o2 is int)
-                    return (int)(double)o1 - (int)o2;
+                    return ((double)o1).CompareTo((double)(int)o2);
             }
             else if (o1 is string)
             {

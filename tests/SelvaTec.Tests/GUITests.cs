@@ -56,6 +56,21 @@ public class GUITests
             Assert.Equal(0u, pixel(12, 22));
             Assert.Equal(0xFFFFFFFFu, pixel(2, 10));
             Assert.Equal(2.0f, GUI.spViewMatrix.M43);
+            // a kept list that holds a camera gives the same view on every replay
+            call("GUI", "startDrawing", (object)null);
+            call("GUI", "setCamera", 0, 0, -5, 0.5, 0, 0);
+            call("GUI", "endDrawing", 0);
+            object kept = Statement.rValue.o;
+            var views = new SharpDX.Matrix[2];
+            for (int i = 0; i < 2; i++)
+            {
+                call("GUI", "startDrawing", kept);
+                call("GUI", "endDrawing", 1);
+                GUI.processDrawing();
+                views[i] = GUI.viewMatrix;
+            }
+            Assert.Equal(views[0], views[1]);
+            Assert.Equal((float)System.Math.Cos(System.Math.PI / 2 - 0.5), views[0].M11, 5);
             GUI.shutDown();
         }
     }

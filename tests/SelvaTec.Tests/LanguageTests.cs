@@ -78,13 +78,15 @@ def main():
     l.insert(0, 9)
     l.sort()
     l.remove(9)
-    print(len(l), l[0], l[-1], l.index(5), l.count(2), 2 in l, 9 in l)
+    f = [2.7, 2, 1.5, 3]
+    f.sort()
+    print(len(l), l[0], l[-1], l.index(5), l.count(2), 2 in l, 9 in l, f)
     d = {""a"": 1, ""b"": 2}
     d[""c""] = 3
     d.update({""e"": 5})
     print(d[""c""], len(d), d.get(""z"", 0), d.has_key(""e""), len(d.keys()))
 ");
-        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0 0\n4 1 5 3 1 1 0\n3 4 0 1 4\n", output);
+        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0 0\n4 1 5 3 1 1 0 [ 1.5,2,2.7,3]\n3 4 0 1 4\n", output);
     }
 
     [Fact]
