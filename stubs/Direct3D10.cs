@@ -10,10 +10,10 @@ using SharpDX.Mathematics.Interop;
 namespace SharpDX.Direct3D10
 {
     [Flags] public enum BindFlags { None = 0, VertexBuffer = 1, IndexBuffer = 2, ConstantBuffer = 4, ShaderResource = 8, DepthStencil = 64 }
-    [Flags] public enum CpuAccessFlags { None = 0, Write = 0x10000 }
-    public enum ResourceUsage { Default, Dynamic }
+    [Flags] public enum CpuAccessFlags { None = 0, Write = 0x10000, Read = 0x20000 }
+    public enum ResourceUsage { Default, Dynamic, Staging }
     [Flags] public enum ResourceOptionFlags { None = 0 }
-    public enum MapMode { WriteDiscard = 4 }
+    public enum MapMode { Read = 1, WriteDiscard = 4 }
     [Flags] public enum MapFlags { None = 0 }
     [Flags] public enum DeviceCreationFlags { SingleThreaded = 1, BgraSupport = 32 }
     public enum DriverType { Hardware }
@@ -44,6 +44,7 @@ namespace SharpDX.Direct3D10
         public void ClearRenderTargetView(RenderTargetView view, RawColor4 color) { }
         public void UpdateSubresource<T>(ref T data, Buffer resource, int subresource, int rowPitch, int depthPitch) where T : struct { }
         public void DrawIndexed(int indexCount, int startIndex, int baseVertex) { }
+        public void CopyResource(Texture2D source, Texture2D destination) { source.copyTo(destination); }
     }
 
     public class InputAssemblerStage
@@ -106,6 +107,12 @@ namespace SharpDX.Direct3D10
             return new DataRectangle(pixels, Description.Width * 4);
         }
         public void Unmap(int subresource) { }
+        internal void copyTo(Texture2D destination)
+        {
+            byte[] bytes = new byte[Description.Width * Description.Height * 4];
+            Marshal.Copy(pixels, bytes, 0, bytes.Length);
+            Marshal.Copy(bytes, 0, destination.pixels, bytes.Length);
+        }
         public override void Dispose()
         {
             if (pixels != IntPtr.Zero)

@@ -572,11 +572,12 @@ namespace LanreLio {
         public static void Res_loadFromZip() {
             string path = resCurDir + GET_S1();
             string resPrefix = GET_S2();
+            ZipArchive ziparch = null;
 
             try {
                 // Entry names drop their folder path. Entries in different folders with the same
                 // name end up under the same key, and the later one wins.
-                ZipArchive ziparch = ZipFile.Open(path, ZipArchiveMode.Read);
+                ziparch = ZipFile.Open(path, ZipArchiveMode.Read);
                 for (int i = 0; i < ziparch.Entries.Count; ++i) {
                     string rName = ziparch.Entries[i].Name;
                     // The first pass loads everything except .sps files. Sprite sheets need their
@@ -601,6 +602,8 @@ namespace LanreLio {
                 // Any failure, including a failure partway through the bundle, sets error 295.
                 // Resources loaded before the failure stay in place.
                 Statement.hasError = 295;
+            } finally {
+                if (ziparch != null) ziparch.Dispose();
             }
         }
 
@@ -618,9 +621,11 @@ namespace LanreLio {
         }
 
         public static void loadImageFromStream(string rName, Stream st) {
-            // Image.FromStream keeps reading from the stream, and the stream is closed right after
-            // this call.
-            Bitmap imgFrame = Image.FromStream(st) as Bitmap;
+            // Image.FromStream keeps reading from the stream, and the caller closes st right after
+            // this call, so the bitmap gets a copy of its own.
+            MemoryStream ms = new MemoryStream();
+            st.CopyTo(ms);
+            Bitmap imgFrame = Image.FromStream(ms) as Bitmap;
             resources[rName] = imgFrame;
         }
 
@@ -630,9 +635,8 @@ namespace LanreLio {
             string key = GET_S3();
             if (key == "") key = path;
             try {
-                Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read);
-                loadAudioFromStream(key, st, (int)st.Length, path);
-                st.Close();
+                using (Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read))
+                    loadAudioFromStream(key, st, (int)st.Length, path);
             } catch {
                 Statement.hasError = 301;
             }
@@ -685,7 +689,7 @@ namespace LanreLio {
                 double[] wf = new double[wfSize];
 
                 byte[] data = new byte[dataSize];
-                st.Read(data, 0, dataSize);
+                new BinaryReader(st).ReadBytes(dataSize).CopyTo(data, 0);
 
                 int i = 0;
                 for (int j = 0; j < wfSize; j++) {
@@ -795,11 +799,9 @@ namespace LanreLio {
         }
 
         public static void loadJSONFromStream(string rName, Stream st, int stLen) {
-            byte[] txt = new byte[stLen];
-            st.Read(txt, 0, stLen);
+            byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
-            // Read as ASCII, so bytes above 127 do not survive. A single Read may return fewer
-            // than stLen bytes.
+            // Read as ASCII, so bytes above 127 do not survive.
             object json = JSON.parseJSON(BiFunc.asciiEncoding.GetString(txt));
             if (json == null) { Statement.hasError = KW.ERROR_BAD_JSON_SYNTAX; } else { resources[rName] = json; }
         }
@@ -821,8 +823,7 @@ namespace LanreLio {
         }
 
         public static void loadINIFromStream(string rName, Stream st, int stLen) {
-            byte[] txt = new byte[stLen];
-            st.Read(txt, 0, stLen);
+            byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
             // Splitting on '\n' only is fine here because readINILines trims each line, which
             // drops any trailing '\r'.
@@ -993,9 +994,8 @@ namespace LanreLio {
             if (key == "") key = path;
 
             try {
-                Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read);
-                loadRichTextFromStream(key, st, (int)st.Length);
-                st.Close();
+                using (Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read))
+                    loadRichTextFromStream(key, st, (int)st.Length);
             } catch {
                 Statement.hasError = 295;
                 return;
@@ -1003,8 +1003,7 @@ namespace LanreLio {
         }
 
         public static void loadRichTextFromStream(string rName, Stream st, int stLen) {
-            byte[] txt = new byte[stLen];
-            st.Read(txt, 0, stLen);
+            byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
             string text = BiFunc.asciiEncoding.GetString(txt);
             resources[rName] = text;
@@ -1018,9 +1017,8 @@ namespace LanreLio {
             if (key == "") key = path;
 
             try {
-                Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read);
-                loadTextFromStream(key, st, (int)st.Length);
-                st.Close();
+                using (Stream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read))
+                    loadTextFromStream(key, st, (int)st.Length);
             } catch {
                 Statement.hasError = 295;
                 return;
@@ -1028,8 +1026,7 @@ namespace LanreLio {
         }
 
         public static void loadTextFromStream(string rName, Stream st, int stLen) {
-            byte[] txt = new byte[stLen];
-            st.Read(txt, 0, stLen);
+            byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
             string text = BiFunc.asciiEncoding.GetString(txt);
             resources[rName] = text;
@@ -1176,8 +1173,8 @@ namespace LanreLio {
                 } else if (tlEntry.getString(0) == ".") {
                     tlEntry.setValue(0, curAFInst);
                 } else if (tlEntry.getString(0) == "-") {
-                    // "-" tweens between the previous real frame and the next one. With no later
-                    // real frame it holds the previous one.
+                    // "-" tweens between the previous real frame and the next one. With no earlier
+                    // or no later real frame it holds the previous one.
                     int nxtAF = -1;
                     for (int j = i + 1; j < tls.len; j++) {
                         if (!((tls.getValue(j) as PDList).getValue(0) is string)) {
@@ -1185,7 +1182,7 @@ namespace LanreLio {
                             break;
                         }
                     }
-                    if (nxtAF == -1) {
+                    if (nxtAF == -1 || curAFInst == null) {
                         tlEntry.setValue(0, curAFInst);
                     } else {
                         PDInst nxtAFInst = (tls.getValue(nxtAF) as PDList).getInst(0);
@@ -1252,9 +1249,8 @@ namespace LanreLio {
             string imgPrefix = GET_S3();
 
             try {
-                FileStream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read);
-                loadSpriteSheetFromStream(st, (int)st.Length, resPrefix, imgPrefix);
-                st.Close();
+                using (FileStream st = File.Open(resCurDir + path, FileMode.Open, FileAccess.Read))
+                    loadSpriteSheetFromStream(st, (int)st.Length, resPrefix, imgPrefix);
             } catch {
                 Statement.hasError = 298;
                 return;
@@ -1268,8 +1264,7 @@ namespace LanreLio {
         /// </summary>
         public static void loadSpriteSheetFromStream(Stream st, int stLen, string resPrefix, string imgPrefix) {
             // Grab and split our .sps text data
-            byte[] txt = new byte[stLen];
-            st.Read(txt, 0, stLen);
+            byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
             // Cache some of our ClassDefs
             spIndex = Statement.getClassFromToken("Sprite");
@@ -1900,8 +1895,7 @@ namespace LanreLio {
 
             int index = val.indexFor(name);
             if (index != -1) {
-                // Only the register's object field is stored, so values held in its int, float or
-                // string fields are not carried over.
+                // The register holds every value, int, float or string too, in its object field.
                 val.vArr[index] = value.o;
             }
         }

@@ -1177,8 +1177,7 @@ public class Fx {
 					break;
 			}
 			if (freqStepType != FreqSteps.FS_NONE) {
-				// freqStepTimeLeft counts samples, or ratchet steps when a pause of at least 1
-				// sample was given (see freqSweepTimeLimit).
+				// freqStepTimeLeft counts samples.
 				freqStepTimeLeft--;
 				if (freqStepTimeLeft <= 0) {
 					freqStepType = FreqSteps.FS_NONE;
@@ -1811,9 +1810,9 @@ public class Fx {
 		targetFreq = target;
 
 		if (pauseTime >= 1) {		// negative time not possible, cleared earlier
-			// With a pause, freqStepTimeLeft becomes the number of steps instead of samples, and
-			// the note length below uses that smaller number.
-			freqStepTimeLeft /= pauseTime;
+			// With a pause, the frequency moves once per pause, so the step below is worked out
+			// over timeLimit/pauseTime steps; the note still lasts timeLimit samples.
+			timeLimit /= pauseTime;
 		}
 
 		if (sweepType == FreqSteps.FS_MULTIPLY) {	// target/current = step^(duration), so step = (target/current)^(1./duration)
@@ -1835,12 +1834,6 @@ public class Fx {
 	public void startEnvelopeFreq() {
 		eState = States.FX_ENVELOPE;
 
-		// The triggers use this channel's durations as they were before the instrument change
-		// below.
-		attackTrigger = (int)(samplesLeft - attackDur);
-		decayTrigger = (int)(samplesLeft - attackDur - decayDur);
-		releaseTrigger = (int)releaseDur;
-
 		samplePos = 0;
 		envelopeMultiplier = 0.0;
 		lastSample = 0;
@@ -1859,6 +1852,10 @@ public class Fx {
 		if (i >= instruments.Count) {		// no range matched, fall back to the first instrument
 			setInstrument(instruments[0]);
 		}
+		// The triggers use the durations of the instrument just selected.
+		attackTrigger = (int)(samplesLeft - attackDur);
+		decayTrigger = (int)(samplesLeft - attackDur - decayDur);
+		releaseTrigger = (int)releaseDur;
 		advStep = coreFreq/sampleFreq;
 
 		// And do this after the instrument override above!

@@ -24,9 +24,10 @@ PSIn VS(VSIn i) { PSIn o; o.pos = mul(float4(i.xy, i.z1), worldProj); o.uv = i.u
 float4 PS(PSIn i) : SV_Target { return tex.Sample(smp, i.uv) * tint; }";
 
         /// <summary>
-        /// Creates the device and swap chain on the form, the views and buffers regenerateResources
-        /// makes, and the shaders, layout, constant buffers, samplers, states and sprite object
-        /// that processDrawing uses. False when the device could not be made.
+        /// Compiles the shaders, then has regenerateResources create the device and swap chain on
+        /// the form, its views and buffers, and the shaders, layout, constant buffers, samplers,
+        /// states and sprite object that processDrawing uses. False when the device could not be
+        /// made.
         /// </summary>
         public static bool initGraphicsEngine(Form canvasForm)
         {
@@ -53,12 +54,19 @@ float4 PS(PSIn i) : SV_Target { return tex.Sample(smp, i.uv) * tint; }";
             // Sprites sit in [-0.5, 0.5] on both axes, seen from far behind.
             spViewMatrix = Matrix.LookAtLH(spEye, Vector3.Zero, upDir);
             spPerspectiveMatrix = Matrix.OrthoLH(1.0f, 1.0f, 1.0f, -spEye.Z * 2.0f);
-            if (!regenerateResources())
-                return false;
             vsBytes = ShaderBytecode.Compile(shaderSource, "VS", "vs_4_0");
             psBytes = ShaderBytecode.Compile(shaderSource, "PS", "ps_4_0");
             vsSig = ShaderSignature.GetInputSignature(vsBytes);
             psSig = ShaderSignature.GetInputSignature(psBytes);
+            return regenerateResources();
+        }
+
+        /// <summary>
+        /// Makes the shaders, layout, constant buffers, samplers, states and sprite object on the
+        /// device that regenerateResources has just created.
+        /// </summary>
+        static void createStageObjects()
+        {
             vs = new VertexShader(d3dDevice, vsBytes);
             ps = new PixelShader(d3dDevice, psBytes);
             il = new InputLayout(d3dDevice, vsSig, new[] {
@@ -72,8 +80,6 @@ float4 PS(PSIn i) : SV_Target { return tex.Sample(smp, i.uv) * tint; }";
             bsRef = new BlendState(d3dDevice, true);
             rsRef = new RasterizerState(d3dDevice);
             spriteInterface = new Sprite(d3dDevice, 4096);
-            bindStages();
-            return true;
         }
     }
 }

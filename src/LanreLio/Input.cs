@@ -383,6 +383,7 @@ namespace LanreLio
                         int v = dp.buttonDown[buttonIndex];
                         subO2.setValue(0, v);
                         if (v != 0 && p.lastDep == 0) p.lastTapCount++;
+                        subO2.setValue(1, p.lastTapCount);
                         p.lastDep = v;
                     }
                 }

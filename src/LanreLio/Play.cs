@@ -59,11 +59,11 @@ namespace LanreLio {
        public static int GET_I6() { return Statement.stack[Statement.sp + 6].i; }
 
 
-       public static double GET_F1() { return Statement.stack[Statement.sp + 1].f; }
-       public static double GET_F2() { return Statement.stack[Statement.sp + 2].f; }
-       public static double GET_F3() { return Statement.stack[Statement.sp + 3].f; }
-       public static double GET_F4() { return Statement.stack[Statement.sp + 4].f; }
-       public static double GET_F5() { return Statement.stack[Statement.sp + 5].f; }
+       public static double GET_F1() { return Statement.stack[Statement.sp + 1].forceFloat(); }
+       public static double GET_F2() { return Statement.stack[Statement.sp + 2].forceFloat(); }
+       public static double GET_F3() { return Statement.stack[Statement.sp + 3].forceFloat(); }
+       public static double GET_F4() { return Statement.stack[Statement.sp + 4].forceFloat(); }
+       public static double GET_F5() { return Statement.stack[Statement.sp + 5].forceFloat(); }
 
 
        public static String GET_S1() { return Statement.stack[Statement.sp + 1].s; }
@@ -355,7 +355,7 @@ namespace LanreLio {
           }
           else if (measure == 0) {
 
-             fxU.masterVolMultiplier = Fx.clipVal(fxU.masterVolMultiplier + amt.f, 0.0, 1.0);
+             fxU.masterVolMultiplier = Fx.clipVal(fxU.masterVolMultiplier + amt.forceFloat(), 0.0, 1.0);
              Fx.establishVolume(fxU.masterVolMultiplier, Fx.VolMeasures.VM_LINEAR);
              fxU.masterVolPos = Fx.stagedVolumePos;
           }
@@ -367,9 +367,9 @@ namespace LanreLio {
           }
           else {
              // The dB change is capped at +80, and the product is clipped to 0..1 anyway.
-             amt.f = Fx.clipVal(amt.f, -1.0E+50, 80.0);
+             amt.f = Fx.clipVal(amt.forceFloat(), -1.0E+50, 80.0);
              fxU.masterVolMultiplier = Fx.clipVal(fxU.masterVolMultiplier * Math.Pow(10.0, amt.f / 20.0), 0.0, 1.0);
-             Fx.establishVolume(fxU.masterVolMultiplier, Fx.VolMeasures.VM_DECIBEL);
+             Fx.establishVolume(fxU.masterVolMultiplier, Fx.VolMeasures.VM_LINEAR);
              fxU.masterVolPos = Fx.stagedVolumePos;
           }
 
@@ -1053,10 +1053,10 @@ namespace LanreLio {
           if (playActive == false) {
              if (hasSound == false) return;
 
-             // On a cold start, writing begins where the device says it is safe to write. The play
-             // position is moved there, and savedWriteLoc is then reset to offset 0.
+             // On a cold start the buffer is stopped, so writing begins at offset 0 and the play
+             // position is moved there, so that the new sound plays first.
              dsSecondaryBuf.GetCurrentPosition(out trailLoc, out writeLoc);
-             dsSecondaryBuf.CurrentPosition = writeLoc;
+             dsSecondaryBuf.CurrentPosition = 0;
              savedWriteLoc = 0;
           }
           else {

@@ -225,7 +225,7 @@ namespace LanreLio {
 				vibratoWF = -1;
 			}
 			if ((instFlags & PlayInstrument.Flags.VIBRATO_AMP) != 0) {
-				vibratoAmpFrac = (int)instInfo [curInfoIndex++];
+				vibratoAmpFrac = instInfo [curInfoIndex++];
 			} else {
 				vibratoAmpFrac = 0;
 			}
@@ -241,7 +241,7 @@ namespace LanreLio {
 				tremoloWF = -1;
 			}
 			if ((instFlags & PlayInstrument.Flags.TREMOLO_AMP) != 0) {
-				tremoloAmpFrac = (int)instInfo [curInfoIndex++];
+				tremoloAmpFrac = instInfo [curInfoIndex++];
 			} else {
 				tremoloAmpFrac = 1;
 			}

@@ -318,12 +318,19 @@ namespace LanreLio
                 ArraySize = 1,
                 Format = SharpDX.DXGI.Format.R8G8B8A8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),
-                Usage = ResourceUsage.Default,
+                Usage = ResourceUsage.Dynamic,
                 BindFlags = BindFlags.ShaderResource,
                 CpuAccessFlags = CpuAccessFlags.Write
             };
             Texture2D _texture = new Texture2D(GUI.d3dDevice, txtDesc);
-            DataRectangle drS = src.Map(0, MapMode.WriteDiscard, MapFlags.None);
+            // The source is dynamic and cannot be read by the CPU, so it is read through a staging
+            // copy.
+            txtDesc.Usage = ResourceUsage.Staging;
+            txtDesc.BindFlags = BindFlags.None;
+            txtDesc.CpuAccessFlags = CpuAccessFlags.Read;
+            Texture2D staging = new Texture2D(GUI.d3dDevice, txtDesc);
+            GUI.d3dDevice.CopyResource(src, staging);
+            DataRectangle drS = staging.Map(0, MapMode.Read, MapFlags.None);
             IntPtr srcS = drS.DataPointer;
             int srcPitchS = drS.Pitch;
             DataRectangle drD = _texture.Map(0, MapMode.WriteDiscard, MapFlags.None);
@@ -348,7 +355,8 @@ namespace LanreLio
                     }
                 }
             }
-            src.Unmap(0);
+            staging.Unmap(0);
+            staging.Dispose();
             _texture.Unmap(0);
             pdl.l[idx] = _texture;
         }
@@ -878,6 +886,7 @@ namespace LanreLio
         {
             if (inhibitDrawMulti)
                 return;
+            INT2FLOAT1();
             depth2DZ = GET_F1();
         }
 
@@ -892,6 +901,8 @@ namespace LanreLio
         {
             if (inhibitDrawMulti)
                 return;
+            INT2FLOAT1();
+            INT2FLOAT2();
             activeDrawList.Add(new GUIDrawListItem(GUIDrawListItem.DrawListType.DLT_SPRITEFACTORS, GET_F1(), GET_F2()));
         }
 
@@ -1458,8 +1469,8 @@ namespace LanreLio
                 Utilities.Dispose(ref d3dSC);
             try
             {
-                // A new device is created, but the shaders, layout, buffers and states bound below
-                // are objects that already exist here.
+                // A new device is created, and the shaders, layout, buffers and states bound below
+                // are made again on it.
                 SharpDX.Direct3D10.Device.CreateWithSwapChain(SharpDX.Direct3D10.DriverType.Hardware, DeviceCreationFlags.SingleThreaded | DeviceCreationFlags.BgraSupport, d3dSCD, out d3dDevice, out d3dSC);
             }
             catch (Exception dxe)
@@ -1469,7 +1480,7 @@ namespace LanreLio
                 {
                     PDCon.WriteLine("Device creation error:  " + dxe.ToString() + " : " + result.Code.ToString());
                 }
-                d3dDevice = null;
+                Utilities.Dispose(ref d3dDevice);
                 return false;
             }
             try
@@ -1489,7 +1500,7 @@ namespace LanreLio
                 {
                     PDCon.WriteLine("Render target view creation error:  " + dxe.ToString() + " : " + result.Code.ToString());
                 }
-                d3dDevice = null;
+                Utilities.Dispose(ref d3dDevice);
                 return false;
             }
             try
@@ -1517,9 +1528,10 @@ namespace LanreLio
                 {
                     PDCon.WriteLine("Depth/Stencil buffer creation error:  " + dxe.ToString() + " : " + result.Code.ToString());
                 }
-                d3dDevice = null;
+                Utilities.Dispose(ref d3dDevice);
                 return false;
             }
+            createStageObjects();
             bindStages();
             return true;
         }
@@ -1559,7 +1571,8 @@ namespace LanreLio
                 SURFW = resizedWidth;
                 SURFH = resizedHeight;
                 // ResizeBuffers requires every view of the back buffer to be released first, which
-                // is why the disposals above come before it.
+                // is why the disposals above come before it and the output merger lets go of it.
+                d3dDevice.OutputMerger.SetRenderTargets(1, rtvSeq, null);
                 d3dSC.ResizeBuffers(1, SURFW, SURFH, SharpDX.DXGI.Format.R8G8B8A8_UNorm, SwapChainFlags.None);
                 pBackBuffer = d3dSC.GetBackBuffer<Texture2D>(0);
                 pPrimitiveBuffer = createBlankTexture2D(resizedWidth, resizedHeight);
@@ -1603,9 +1616,9 @@ namespace LanreLio
                 {
                     PDCon.WriteLine("Resize error:  " + dxe.ToString() + " : " + result.Code.ToString());
                 }
-                // On any failure the device reference is dropped, so the next processDrawing
+                // On any failure the device is released and dropped, so the next processDrawing
                 // rebuilds everything.
-                d3dDevice = null;
+                Utilities.Dispose(ref d3dDevice);
                 return false;
             }
             return true;

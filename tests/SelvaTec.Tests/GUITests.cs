@@ -71,6 +71,11 @@ public class GUITests
             }
             Assert.Equal(views[0], views[1]);
             Assert.Equal((float)System.Math.Cos(System.Math.PI / 2 - 0.5), views[0].M11, 5);
+            // a sprite depth and scale given as ints
+            call("GUI", "startDrawing", (object)null);
+            call("GUI", "setSpriteZ", 1);
+            call("GUI", "setSpriteScale", 2, 3);
+            Assert.Equal(1.0, GUI.depth2DZ);
             GUI.shutDown();
         }
     }

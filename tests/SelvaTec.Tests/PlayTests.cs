@@ -47,6 +47,10 @@ public class PlayTests
     Play.setVolume(25, 2, 3)
     Play.adjustVolume(3, 1, 2)
     print(Play.getVolume(3, 2))
+    Play.setVolume(1.0, 0, 4)
+    Play.adjustVolume(4, -6, 1)
+    Play.adjustVolume(4, 0, 2)
+    print(Play.getVolume(4, 2))
     frame = 0
     while Play.isAnyChannelPlaying() and frame < 300:
         wait(1)
@@ -56,12 +60,18 @@ public class PlayTests
     Play.playRep(""loop"", 2, 0)
     wait(20)
     print(Play.isChannelPlaying(2))
+    Play.playSingle(""Z00U240:YFREQCONST:440:0.05:YFREQADD:880:0.3:0.01:"", 0)
+    frame = 0
+    while Play.isChannelPlaying(0) and frame < 300:
+        wait(1)
+        frame += 1
+    print(int(Play.getFreq(0) + 0.5))
     Play.stopAll()
     phase = 2
     print(Play.isAnyChannelPlaying())
     wait(100)
 ", out output);
-        Assert.Equal("1 1 1\n300 0.8\n26\n0 0 1\n1\n0\n", output);
+        Assert.Equal("1 1 1\n300 0.8\n26\n45\n0 0 1\n1\n880\n0\n", output);
         Assert.True(loudest > 1000, "loudest " + loudest);
         Assert.Equal(0, peak(Play.dsSecondaryBuf.Contents));
     }

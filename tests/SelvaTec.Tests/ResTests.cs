@@ -32,7 +32,7 @@ public class ResTests
     a.calcCrudeHitBox()
     print(a.NAME, len(a.DEFS), a.HX, a.HY, a.HW, a.HH)
     t = Res.getTimeLine(""hero_HERO_IDLE"")
-    print(len(t.FRAMES), len(Res.createCompAFrame(a, Res.getAFrame(""hero_HERO_STAND""), 5, 5).DEFS))
+    print(len(t.FRAMES), len(Res.createCompAFrame(a, Res.getAFrame(""hero_HERO_STAND""), 5, 5).DEFS), len(Res.getTimeLine(""hero_HERO_FADE"").FRAMES))
     GUI.setCanvas({})
     GUI.startDrawing()
     GUI.drawUnscaledImage(s, 10, 10)
@@ -47,7 +47,7 @@ public class ResTests
     print(d.hitBoxTestTLIso(d))
     GUI.endDrawing(1)
 ");
-        Assert.Equal("16 16 0 6 16 4 16\nHERO_ATTACK 2 -32 -71 52 53\n3 3\n16\n1\n", output);
+        Assert.Equal("16 16 0 6 16 4 16\nHERO_ATTACK 2 -32 -71 52 53\n3 3 2\n16\n1\n", output);
         Assert.Equal(6, GUI.totalSprites); // three images, two glyphs and the Disp's frame
         Assert.EndsWith("Sprite sheet format invalid\n", res("    Res.loadSpriteSheet(\"bad.sps\", \"b_\", \"b_\")\n"));
     }
