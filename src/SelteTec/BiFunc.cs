@@ -537,7 +537,8 @@ namespace SelteTec
                 Register r3 = Statement.stack[r2.next];
                 if (r3.typeID != (int)datatype.INT)
                     return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
-                maxSplit = r3.i;
+                // n splits give n + 1 pieces, and a negative count means no limit.
+                maxSplit = r3.i < 0 ? Int32.MaxValue : r3.i + 1;
             }
             r1.typeID = (int)datatype.LIST;
             r1.setList(stringSplit(r1.s, r2.s, maxSplit));
@@ -1004,9 +1005,9 @@ namespace SelteTec
             PDFile f1 = r1.o as PDFile;
             if (f1.handle == null)
                 return 0;
-            // Any request of 2^26 bytes or more, including the default, reads from the current
-            // position to the end of the file.
-            if (n >= (1 << 26))
+            // A negative request, or one of 2^26 bytes or more, including the default, reads from
+            // the current position to the end of the file.
+            if (n >= (1 << 26) || n < 0)
                 n = (int)f1.handle.Length - (int)f1.handle.Position;
             byte[] bytes = new byte[n];
             try {

@@ -277,26 +277,22 @@ namespace SelteTec
             l.Sort(itemComparer);
         }
         /// <summary>
-        /// Ints and doubles are compared by their numeric values. Two doubles never return 0, even
-        /// when they are equal. Any other pairing of types compares equal.
+        /// Ints and doubles are compared by their numeric values. Any other pairing of types
+        /// compares equal.
         /// </summary>
         public static int itemComparer(Object o1, Object o2)
         { // returns negative if 01<02, 0 if 01==02, positive if o1>o2
             if (o1 is int)
             {
                 if (o2 is int)
-                    return (int)o1 - (int)o2;
+                    return ((int)o1).CompareTo((int)o2);
                 else if (o2 is double)
                     return ((double)(int)o1).CompareTo((double)o2);
             }
             else if (o1 is double)
             {
                 if (o2 is double)
-                {
-                    if ((double)o1 < (double)o2)
-                        return -1;
-                    return 1;
-                }
+                    return ((double)o1).CompareTo((double)o2);
                 else if (o2 is int)
                     return ((double)o1).CompareTo((double)(int)o2);
             }
@@ -309,8 +305,7 @@ namespace SelteTec
         }
         /// <summary>
         /// Negative bounds count from the end. A negative step walks from idx1 down to just above
-        /// idx2, but the whole body runs only when idx2 &gt; idx1, so a negative step always
-        /// returns an empty list. Bounds are not clipped, so they must already be within range.
+        /// idx2. Bounds are not clipped, so they must already be within range.
         /// </summary>
         public PDList getRange(int idx1, int idx2, int step)
         { // returns a new sublist containing idx1<=k<idx2 with stride step
@@ -319,7 +314,7 @@ namespace SelteTec
             if (idx2 < 0) // this allows for negative indexing at the ABI level
                 idx2 += l.Count; // i CAN add
             PDList r = new PDList();
-            if (idx2 > idx1)
+            if (idx2 > idx1 || step < 0)
             {
                 if (step == 1)
                     r.l = l.GetRange(idx1, idx2 - idx1);

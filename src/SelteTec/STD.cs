@@ -338,7 +338,8 @@ namespace SelteTec {
             try {
                 FileAttributes a = File.GetAttributes(s);
 
-                if ((m & 2) == 0) {
+                // 0x80 is the owner's write bit, octal 200.
+                if ((m & 0x80) == 0) {
                     a = a | FileAttributes.ReadOnly;
                 }
                 else {
@@ -677,7 +678,7 @@ namespace SelteTec {
         {
             string s = GET_S1();
 
-            if ((s[0] == '/') || (s[0] == '\\')) {
+            if ((s != "") && ((s[0] == '/') || (s[0] == '\\'))) {
                 Statement.rValue.setInt(1);
                 return;
             }

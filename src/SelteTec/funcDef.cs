@@ -75,7 +75,7 @@ namespace SelteTec
 		    exitPoint = entry;
 		    docString = 0;
 		    // Picks the starting flags from classID. No other flag is set here.
-		    flags = (classID==0)?(int)FuncFlags.FF_MEMBER:0;
+		    flags = (classID!=0)?(int)FuncFlags.FF_MEMBER:0;
 		    regCount = 1;
 		    paramCount = argNames.Count;
 		    reqParamCount = 0;
