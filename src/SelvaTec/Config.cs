@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace SelvaTec
@@ -120,9 +121,8 @@ namespace SelvaTec
         }
         public static double getDoubleVal(string key)
         {
-            // Parsing and setVal(double) both use the current culture, so "1.0" reads back only
-            // under cultures with '.' as the decimal point.
-            return double.Parse(vals[key]);
+            // Parsing and setVal(double) both use '.' as the decimal point, as the defaults do.
+            return double.Parse(vals[key], CultureInfo.InvariantCulture);
         }
         public static void setVal(string key, string val)
         {
@@ -134,7 +134,7 @@ namespace SelvaTec
         }
         public static void setVal(string key, double val)
         {
-            vals[key] = val.ToString();
+            vals[key] = val.ToString(CultureInfo.InvariantCulture);
         }
         public static void ensureDefault(string key, string val)
         {
@@ -147,8 +147,7 @@ namespace SelvaTec
         {
             foreach (string key in defaults.Keys)
             {
-                // Unlike ensureDefault, this replaces any loaded value for every default key.
-                vals[key] = defaults[key];
+                ensureDefault(key, defaults[key]);
             }
         }
 

@@ -86,8 +86,7 @@ namespace SelvaTec
                 AppDomain.CurrentDomain.UnhandledException += (s, e) => crash((Exception)e.ExceptionObject);
             }
             Config.loadINI();
-            foreach (string key in Config.defaults.Keys)
-                Config.ensureDefault(key, Config.defaults[key]);
+            Config.ensureAllDefaults();
             Statement.init();
             form = new Form
             {
