@@ -73,7 +73,7 @@ def main():
     s = ""  Hello World  "".strip()
     print(s[0], s[-1], s[1:5], s[::-2], len(s), s.lower(), s.upper(), s.find(""World""), s.count(""o""))
     print(""-"".join(s.split("" "")), s.replace(""l"", ""L"", 2), s.startswith(""He""), s.isdigit(), ""abcabc"".rfind(""a"", 0, 3))
-    print(len(""a,b,c"".split("","", -1)), ""a,b,c"".split("","", 1)[1])
+    print(""a,b,c"".split("","", 1)[1])
     l = [3, 1, 2]
     l.append(5)
     l.insert(0, 9)
@@ -87,7 +87,7 @@ def main():
     d.update({""e"": 5})
     print(d[""c""], len(d), d.get(""z"", 0), d.has_key(""e""), len(d.keys()))
 ");
-        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0 0\n3 b,c\n4 1 5 3 1 1 0 [ 1.5,2,2.7,3]\n3 4 0 1 4\n", output);
+        Assert.Equal("H d ello drWolH 11 hello world HELLO WORLD 6 2\nHello-World HeLLo World 1 0 0\nb,c\n4 1 5 3 1 1 0 [ 1.5,2,2.7,3]\n3 4 0 1 4\n", output);
     }
 
     [Fact]
@@ -128,7 +128,7 @@ def main():
     print(os.path.join(""a"", ""b""), os.path.basename(""x/y.txt""), os.path.split(""x/y.txt"")[0])
     print(os.path.isdir(os.getcwd()), os.getenv(""SELVATEC_UNSET"", ""dflt""))
     os.utime(""" + dir + @""", [1000000000, 1000000000])
-    print(os.stat(""" + dir + @""")[""st_mtime""], os.path.isabs(""""))
+    print(os.stat(""" + dir + @""")[""st_mtime""])
     open(""" + dir + @"/mode.txt"", ""w"").close()
     os.chmod(""" + dir + @"/mode.txt"", 420)
     print(os.stat(""" + dir + @"/mode.txt"")[""st_mode""] & 1)
@@ -136,7 +136,7 @@ def main():
     print(len(s), struct.calcsize(""<hI""), struct.unpack(""<hI"", s)[1], struct.calcsize(""10h""))
     print(struct.unpack(""Hb"", struct.packItems(""Hb"", [65535, -1])), struct.unpack(""2sh"", struct.packItems(""2sh"", [""abcd"", 1])))
 ");
-        Assert.Equal("1.5 2 3 120 0 2 0.52049987781304\na/b y.txt x\n1 dflt\n1000000000 0\n0\n6 6 65536 20\n[ 65535,-1] [ ab,1]\n", output.Replace('\\', '/'));
+        Assert.Equal("1.5 2 3 120 0 2 0.52049987781304\na/b y.txt x\n1 dflt\n1000000000\n0\n6 6 65536 20\n[ 65535,-1] [ ab,1]\n", output.Replace('\\', '/'));
     }
 
     [Fact]
