@@ -1055,7 +1055,6 @@ namespace LanreLio {
 
              // On a cold start the buffer is stopped, so writing begins at offset 0 and the play
              // position is moved there, so that the new sound plays first.
-             dsSecondaryBuf.GetCurrentPosition(out trailLoc, out writeLoc);
              dsSecondaryBuf.CurrentPosition = 0;
              savedWriteLoc = 0;
           }
