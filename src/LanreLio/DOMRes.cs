@@ -672,7 +672,7 @@ namespace LanreLio {
                 st.Read(junk, 0, 4); // Read in data or LIST chunk
                 // Skips any chunks before "data". The loop ends on a "data" id, or fails at the end
                 // of the stream, and it assumes each Read returns the full 4 bytes.
-                while (BiFunc.asciiEncoding.GetString(junk, 0, 4) != "data") {
+                while (BiFunc.codePage437.GetString(junk, 0, 4) != "data") {
                     if (st.Read(junk, 0, 4) < 4) // Read in chunk size
                         throw new EndOfStreamException();
                     int skip = BitConverter.ToInt32(junk, 0);
@@ -802,7 +802,7 @@ namespace LanreLio {
             byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
             // Read as ASCII, so bytes above 127 do not survive.
-            object json = JSON.parseJSON(BiFunc.asciiEncoding.GetString(txt));
+            object json = JSON.parseJSON(BiFunc.codePage437.GetString(txt));
             if (json == null) { Statement.hasError = KW.ERROR_BAD_JSON_SYNTAX; } else { resources[rName] = json; }
         }
 
@@ -827,7 +827,7 @@ namespace LanreLio {
 
             // Splitting on '\n' only is fine here because readINILines trims each line, which
             // drops any trailing '\r'.
-            PDDict ini = readINILines(BiFunc.asciiEncoding.GetString(txt).Split('\n'));
+            PDDict ini = readINILines(BiFunc.codePage437.GetString(txt).Split('\n'));
             resources[rName] = ini;
         }
 
@@ -938,7 +938,7 @@ namespace LanreLio {
 
 
             // Empty lines are dropped, so several consecutive line delimiters count as one.
-            string[] lines = BiFunc.asciiEncoding.GetString(grid).Split(delimReg2.s.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = BiFunc.codePage437.GetString(grid).Split(delimReg2.s.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             PDDict gridRoot = new PDDict();
 
             int lnCur = 0;
@@ -1005,7 +1005,7 @@ namespace LanreLio {
         public static void loadRichTextFromStream(string rName, Stream st, int stLen) {
             byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
-            string text = BiFunc.asciiEncoding.GetString(txt);
+            string text = BiFunc.codePage437.GetString(txt);
             resources[rName] = text;
         }
 
@@ -1028,7 +1028,7 @@ namespace LanreLio {
         public static void loadTextFromStream(string rName, Stream st, int stLen) {
             byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
-            string text = BiFunc.asciiEncoding.GetString(txt);
+            string text = BiFunc.codePage437.GetString(txt);
             resources[rName] = text;
         }
 
@@ -1271,7 +1271,7 @@ namespace LanreLio {
             afIndex = Statement.getClassFromToken("AFrame");
             tlIndex = Statement.getClassFromToken("TimeLine");
 
-            string[] lines = BiFunc.asciiEncoding.GetString(txt).Split('\n');
+            string[] lines = BiFunc.codePage437.GetString(txt).Split('\n');
 
             // Colour keys keep only the low 24 bits, the RGB part.
             int mask = 0xffffff;

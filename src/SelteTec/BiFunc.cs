@@ -70,7 +70,7 @@ namespace SelteTec
         /// Code page 437 maps every character to exactly one byte, so a character count and a byte
         /// count are the same in read and write.
         /// </summary>
-        public static System.Text.Encoding asciiEncoding = System.Text.Encoding.GetEncoding(437);
+        public static System.Text.Encoding codePage437 = System.Text.Encoding.GetEncoding(437);
         /// <summary>
         /// Every table slot without a handler points here, so calling an unsupported member reports
         /// MEMBER_ERROR.
@@ -85,10 +85,10 @@ namespace SelteTec
         /// </summary>
         public static int M_INDEX(Register r1, int numArgs) {
             if (numArgs < 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             int start = 0;
             int stop = Int32.MaxValue;
             if (numArgs >= 2) {
@@ -129,10 +129,10 @@ namespace SelteTec
         /// </summary>
         public static int M_RFIND(Register r1, int numArgs) {
             if (numArgs < 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             int start = 0;
             int stop = Int32.MaxValue;
             if (numArgs >= 2) {
@@ -169,10 +169,10 @@ namespace SelteTec
         /// </summary>
         public static int M_COUNT(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             r1.typeID = (int)datatype.INT;
             // The empty check also keeps IndexOf from matching an empty substring at every
             // position.
@@ -191,20 +191,20 @@ namespace SelteTec
         }
         public static int M_STARTSWITH(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             r1.typeID = (int)datatype.INT;
             r1.setInt(r1.s.StartsWith(r2.s) ? 1 : 0);
             return 0;
         }
         public static int M_ENDSWITH(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             r1.typeID = (int)datatype.INT;
             r1.setInt(r1.s.EndsWith(r2.s) ? 1 : 0);
             return 0;
@@ -214,32 +214,32 @@ namespace SelteTec
         /// </summary>
         public static int M_LSTRIP(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setString(r1.s.TrimStart());
             return 0;
         }
 
         public static int M_RSTRIP(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setString(r1.s.TrimEnd());
             return 0;
         }
         public static int M_STRIP(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setString(r1.s.Trim());
             return 0;
         }
         public static int M_LOWER(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setString(r1.s.ToLower());
             return 0;
         }
         public static int M_UPPER(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setString(r1.s.ToUpper());
             return 0;
         }
@@ -249,7 +249,7 @@ namespace SelteTec
         /// </summary>
         public static int M_TITLE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             bool prevSpace = true;
             StringBuilder sb = new StringBuilder(r1.s);
             for (int i = 0; i < r1.s.Length; i++) {
@@ -278,7 +278,7 @@ namespace SelteTec
         /// </summary>
         public static int M_CAPITALIZE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             StringBuilder sb = new StringBuilder(r1.s);
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -295,7 +295,7 @@ namespace SelteTec
         /// </summary>
         public static int M_SWAPCASE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             StringBuilder sb = new StringBuilder(r1.s);
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -313,7 +313,7 @@ namespace SelteTec
         /// </summary>
         public static int M_ISALNUM(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -327,7 +327,7 @@ namespace SelteTec
         }
         public static int M_ISALPHA(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -341,7 +341,7 @@ namespace SelteTec
         }
         public static int M_ISDIGIT(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -358,7 +358,7 @@ namespace SelteTec
         /// </summary>
         public static int M_ISSPACE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             for (int i = 0; i < r1.s.Length; i++) {
                 char c = r1.s[i];
@@ -375,7 +375,7 @@ namespace SelteTec
         /// </summary>
         public static int M_ISLOWER(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             int isLower = 0;
             for (int i = 0; i < r1.s.Length; i++) {
@@ -392,7 +392,7 @@ namespace SelteTec
         }
         public static int M_ISUPPER(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             int isUpper = 0;
             for (int i = 0; i < r1.s.Length; i++) {
@@ -413,7 +413,7 @@ namespace SelteTec
         /// </summary>
         public static int M_ISTITLE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.INT;
             int isTitle = 1;
             bool prevUpper = false;
@@ -460,13 +460,13 @@ namespace SelteTec
         }
         public static int M_REPLACE(Register r1, int numArgs) {
             if (numArgs < 2)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             Register r3 = Statement.stack[r2.next];
             if (r3.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             int maxCount = Int32.MaxValue;
             if (numArgs >= 3) {
                 Register r4 = Statement.stack[r3.next];
@@ -492,7 +492,7 @@ namespace SelteTec
                 for (; i < lst.len; i++) {
                     object o = lst.getValue(i);
                     if (!(o is string))
-                        return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                        return (int)prodErrors.BAD_TYPE_ERROR;
                     string s = o as string;
                     resultStr += s;
                     if (i < lst.len - 1)
@@ -504,7 +504,7 @@ namespace SelteTec
             while (i < numArgs) {
                 Register r2 = Statement.stack[reg];
                 if (r2.typeID != (int)datatype.STRING)
-                    return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                    return (int)prodErrors.BAD_TYPE_ERROR;
                 resultStr += r2.s;
                 if (i < numArgs - 1)
                     resultStr += r1.s;
@@ -515,38 +515,38 @@ namespace SelteTec
             return 0;
         }
         /// <summary>
-        /// Each character of delim is a separator by itself, not a whole string. maxSplit is passed
-        /// as String.Split's count, which is the most pieces returned, not the number of splits.
+        /// Each character of delim is a separator by itself, not a whole string. maxPieces is passed
+        /// as String.Split's count, the most pieces returned.
         /// For example, "a,b;c" split on ",;" gives three pieces.
         /// </summary>
-        public static PDList stringSplit(string src, string delim, int maxSplit) {
+        public static PDList stringSplit(string src, string delim, int maxPieces) {
             PDList lst = new PDList();
-            foreach(string s in src.Split(delim.ToCharArray(), maxSplit, StringSplitOptions.None)) {
+            foreach(string s in src.Split(delim.ToCharArray(), maxPieces, StringSplitOptions.None)) {
                 lst.append(s);
             }
             return lst;
         }
         public static int M_SPLIT(Register r1, int numArgs) {
             if (numArgs < 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
-            int maxSplit = Int32.MaxValue;
+                return (int)prodErrors.BAD_TYPE_ERROR;
+            int maxPieces = Int32.MaxValue;
             if (numArgs >= 2) {
                 Register r3 = Statement.stack[r2.next];
                 if (r3.typeID != (int)datatype.INT)
-                    return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                    return (int)prodErrors.BAD_TYPE_ERROR;
                 // n splits give n + 1 pieces, and a negative count means no limit.
-                maxSplit = r3.i < 0 ? Int32.MaxValue : r3.i + 1;
+                maxPieces = r3.i < 0 ? Int32.MaxValue : r3.i + 1;
             }
             r1.typeID = (int)datatype.LIST;
-            r1.setList(stringSplit(r1.s, r2.s, maxSplit));
+            r1.setList(stringSplit(r1.s, r2.s, maxPieces));
             return 0;
         }
         public static int M_SPLITLINES(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             // CRLF must become LF before lone CR is handled. In the other order each CRLF would
             // produce an extra empty line.
             string s = r1.s.Replace("\r\n", "\n");
@@ -564,7 +564,7 @@ namespace SelteTec
         /// </summary>
         public static int ML_INDEX(Register r1, int numArgs) {
             if (numArgs < 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             int start = 0;
             int stop = Int32.MaxValue;
@@ -624,7 +624,7 @@ namespace SelteTec
         /// </summary>
         public static int ML_COUNT(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             r1.typeID = (int)datatype.INT;
             PDList l = r1.asList();
@@ -662,17 +662,17 @@ namespace SelteTec
         }
         public static int M_APPEND(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             r1.asList().append(r2);
             return 0;
         }
         public static int M_EXTEND(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.LIST)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             PDList l1 = r1.asList();
             PDList l2 = r2.asList();
             for (int i = 0; i < l2.len; i++)
@@ -681,7 +681,7 @@ namespace SelteTec
         }
         public static int M_INSERT(Register r1, int numArgs) {
             if (numArgs != 2)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.INT)
                 return (int)prodErrors.NOT_EVALUABLE_TO_INT_ERROR;
@@ -694,7 +694,7 @@ namespace SelteTec
         /// </summary>
         public static int M_REMOVE(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             PDList l = r1.asList();
             int start = 0;
@@ -741,7 +741,7 @@ namespace SelteTec
         }
         public static int M_SORT(Register r1, int numArgs) {
             if (numArgs > 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             // Sorting happens before the argument is checked. A non-int argument returns an error
             // after the list is already sorted.
             r1.asList().sort();
@@ -757,7 +757,7 @@ namespace SelteTec
         }
         public static int M_POP(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             PDList l = r1.asList();
             // An empty list leaves r1 as the NULL that runFunc set, without an error.
             if (l.len == 0)
@@ -775,7 +775,7 @@ namespace SelteTec
         /// </summary>
         public static int M_ADD(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             // The set is stored as a list. The value is appended only when no equal element is
             // already present.
             PDList l = r1.asList();
@@ -810,20 +810,20 @@ namespace SelteTec
         }
         public static int ML_CLEAR(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.asList().clear();
             return 0;
         }
 
         public static int M_CLEAR(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.asDict().clear();
             return 0;
         }
         public static int M_COPY(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.typeID = (int)datatype.DICT;
             // The result is a new PDDict built from the receiver, which replaces the register's
             // value.
@@ -832,10 +832,10 @@ namespace SelteTec
         }
         public static int M_UPDATE(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.DICT)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             PDDict l1 = r1.asDict();
             PDDict l2 = r2.asDict();
             // Keys already in the receiver are overwritten by the argument's values.
@@ -845,10 +845,10 @@ namespace SelteTec
         }
         public static int M_GET(Register r1, int numArgs) {
             if (numArgs < 1 || numArgs > 2) // no undefined stuff
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             PDDict ld = r1.asDict();
             if (!ld.d.ContainsKey(r2.s)) {
                 // A missing key gives the second argument when given, otherwise null.
@@ -865,24 +865,24 @@ namespace SelteTec
         }
         public static int M_HAS_KEY(Register r1, int numArgs) {
             if (numArgs != 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.STRING)
-                return (int)prodErrors.SUBSCRIPT_BAD_TYPE_ERROR;
+                return (int)prodErrors.BAD_TYPE_ERROR;
             PDDict ld = r1.asDict();
             r1.setInt(ld.d.ContainsKey(r2.s) ? 1 : 0);
             return 0;
         }
         public static int M_KEYS(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setList(r1.asDict().keys());
             r1.typeID = (int)datatype.LIST;
             return 0;
         }
         public static int M_VALUES(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             r1.setList(r1.asDict().values());
             r1.typeID = (int)datatype.LIST;
             return 0;
@@ -894,7 +894,7 @@ namespace SelteTec
         /// </summary>
         public static int M_CLOSE(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             if (r1.o == null)
                 return 0;
             PDFile f1 = r1.o as PDFile;
@@ -906,7 +906,7 @@ namespace SelteTec
         }
         public static int M_CLOSED(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             int isClosed = 0;
             // Only a PDFile with no handle reports 1, and any other value reports 0.
             if ((r1.o as PDFile) != null && (r1.o as PDFile).handle == null)
@@ -916,7 +916,7 @@ namespace SelteTec
         }
         public static int M_FLUSH(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             if (r1.o == null)
                 return 0;
             PDFile f1 = r1.o as PDFile;
@@ -927,7 +927,7 @@ namespace SelteTec
         }
         public static int M_SEEK(Register r1, int numArgs) {
             if (numArgs != 2)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             if (r2.typeID != (int)datatype.INT)
                 return (int)prodErrors.NOT_EVALUABLE_TO_INT_ERROR;
@@ -945,7 +945,7 @@ namespace SelteTec
         }
         public static int M_TELL(Register r1, int numArgs) {
             if (numArgs != 0)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             if (r1.o == null)
                 return 0;
             PDFile f1 = r1.o as PDFile;
@@ -957,7 +957,7 @@ namespace SelteTec
         }
         public static int M_WRITE(Register r1, int numArgs) {
             if (numArgs < 1)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             Register r2 = Statement.stack[r1.next];
             int n = Int32.MaxValue;
             if (numArgs == 2) {
@@ -978,7 +978,7 @@ namespace SelteTec
             if (r2.s.Length < n)
                 n = r2.s.Length;
             int start = (int)f1.handle.Position;
-            byte[] bytes = asciiEncoding.GetBytes(r2.s);
+            byte[] bytes = codePage437.GetBytes(r2.s);
             try {
                 f1.handle.Write(bytes, 0, n);
                 // The result is the number of bytes actually written, measured from the stream
@@ -992,7 +992,7 @@ namespace SelteTec
         }
         public static int M_READ(Register r1, int numArgs) {
             if (numArgs >= 2)
-                return (int)prodErrors.STACK_OVERFLOW_ERROR;
+                return (int)prodErrors.ARG_COUNT_ERROR;
             int n = Int32.MaxValue;
             if (numArgs == 1) {
                 Register r2 = Statement.stack[r1.next];
@@ -1012,7 +1012,7 @@ namespace SelteTec
             byte[] bytes = new byte[n];
             try {
                 int bytesRead = f1.handle.Read(bytes, 0, n);
-                r1.setString(asciiEncoding.GetString(bytes, 0, bytesRead));
+                r1.setString(codePage437.GetString(bytes, 0, bytesRead));
             }
             catch {
                 // A failed read leaves an empty string and never an error.

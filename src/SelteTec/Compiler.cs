@@ -127,7 +127,7 @@ namespace SelteTec
             fileTok = KW.intern(path);
             isLib = lib;
             mod = m;
-            toks = tokenize(File.ReadAllText(path, BiFunc.asciiEncoding));
+            toks = tokenize(File.ReadAllText(path, BiFunc.codePage437));
             p = 0;
             declare();
             foreach (KeyValuePair<FuncDef, int> b in bodies)

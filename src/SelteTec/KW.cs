@@ -116,9 +116,9 @@ namespace SelteTec
     public enum prodErrors
     {
         KEYWORD_ERROR = 256,
-        SUBSCRIPT_BAD_TYPE_ERROR = 256, // Invalid type
+        BAD_TYPE_ERROR = 256, // Invalid type
         MEMBER_ERROR = 262, // Invalid object member
-        STACK_OVERFLOW_ERROR = 270, // Incorrect number of function arguments
+        ARG_COUNT_ERROR = 270, // Incorrect number of function arguments
         NOT_EVALUABLE_TO_INT_ERROR = 285, // Integer required
         OPEN_BADARGS_ERROR = 286, // String required
         OPEN_FAILED_ERROR = 287 // Cannot open file

@@ -12,12 +12,12 @@ namespace SelteTec
 
         public ClassDef cd;
         public List<object> vArr;
-        public int dFlag, uid;
+        public int baseClassID, uid;
         public static int runningUid = 0;
 
         /// <summary>
         /// A derived instance reuses the base instance's uid and its vArr object itself, not a
-        /// copy, so members added through either are visible to both. dFlag records the base
+        /// copy, so members added through either are visible to both. baseClassID records the base
         /// class's classID and is 0 for a fresh instance.
         /// </summary>
         public PDInst(ClassDef classDef, PDInst superInst)
@@ -26,7 +26,7 @@ namespace SelteTec
             if (superInst != null)
             { // inherited value list
                 uid = superInst.uid;
-                dFlag = superInst.cd.classID;
+                baseClassID = superInst.cd.classID;
                 vArr = superInst.vArr;
             }
             else
@@ -34,7 +34,7 @@ namespace SelteTec
                 // runningUid is static and only incremented, so each fresh root instance gets a
                 // distinct id in increasing order.
                 uid = runningUid++;
-                dFlag = 0; // default
+                baseClassID = 0; // default
                 vArr = new List<object>();
             }
                 

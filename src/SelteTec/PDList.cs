@@ -55,13 +55,13 @@ namespace SelteTec
         {
             l.Insert(idx, listVal);
         }
-        public void insert(int idx, PDDict instVal)
-        {
-            l.Insert(idx, instVal);
-        }
-        public void insert(int idx, PDInst dictVal)
+        public void insert(int idx, PDDict dictVal)
         {
             l.Insert(idx, dictVal);
+        }
+        public void insert(int idx, PDInst instVal)
+        {
+            l.Insert(idx, instVal);
         }
         /// <summary>
         /// oTypeID is not used; the element type is recovered from the runtime type of val.
@@ -182,7 +182,7 @@ namespace SelteTec
                 }
                 else if (l[idx] is double)
                 {
-                    if ((double)l[idx] == (int)intVal)
+                    if ((double)l[idx] == intVal)
                         return idx;
                 }
                 

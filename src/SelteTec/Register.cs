@@ -147,8 +147,8 @@ namespace SelteTec
         {
             PDList arr = new PDList();
             arr.append((int)o);
-            arr.append((int)extra1);
-            arr.append((int)extra2);
+            arr.append(extra1);
+            arr.append(extra2);
             return arr;
         }
         public void int2Float()

@@ -39,13 +39,13 @@ namespace SelteTec {
         static public void RETURN(PDList l) { Statement.rValue.setList(l); }
 
         /// <summary>
-        /// These convert the stack slot in place and only when its typeID matches (1 for int, 2 for
-        /// float), so GET_F1/GET_I1 read the right field afterwards.
+        /// These convert the stack slot in place and only when its typeID matches (KW.tInt or
+        /// KW.tFloat), so GET_F1/GET_I1 read the right field afterwards.
         /// </summary>
-        static public void INT2FLOAT1() { if (Statement.stack[Statement.sp + 1].typeID == 1) Statement.stack[Statement.sp + 1].int2Float(); }
-        static public void INT2FLOAT2() { if (Statement.stack[Statement.sp + 2].typeID == 1) Statement.stack[Statement.sp + 2].int2Float(); }
-        static public void FLOAT2INT1() { if (Statement.stack[Statement.sp + 1].typeID == 2) Statement.stack[Statement.sp + 1].float2Int(); }
-        static public void FLOAT2INT2() { if (Statement.stack[Statement.sp + 2].typeID == 2) Statement.stack[Statement.sp + 2].float2Int(); }
+        static public void INT2FLOAT1() { if (Statement.stack[Statement.sp + 1].typeID == KW.tInt) Statement.stack[Statement.sp + 1].int2Float(); }
+        static public void INT2FLOAT2() { if (Statement.stack[Statement.sp + 2].typeID == KW.tInt) Statement.stack[Statement.sp + 2].int2Float(); }
+        static public void FLOAT2INT1() { if (Statement.stack[Statement.sp + 1].typeID == KW.tFloat) Statement.stack[Statement.sp + 1].float2Int(); }
+        static public void FLOAT2INT2() { if (Statement.stack[Statement.sp + 2].typeID == KW.tFloat) Statement.stack[Statement.sp + 2].float2Int(); }
 
         static public readonly char PATH_DELIM = Path.DirectorySeparatorChar;
 
@@ -807,14 +807,14 @@ namespace SelteTec {
 
         /// <summary>
         /// Up to five more arguments are appended, each after a separator. The first argument whose
-        /// typeID is not 3 ends the list.
+        /// typeID is not KW.tStr ends the list.
         /// </summary>
         static public void os_path_join()
         {
             string p = GET_S1();
 
             for (int i = 2; i <= 6; i++) {
-                if (Statement.stack[Statement.sp + i].typeID != 3) break;
+                if (Statement.stack[Statement.sp + i].typeID != KW.tStr) break;
                 p = p + PATH_DELIM + Statement.stack[Statement.sp + i].s;
             }
 
@@ -945,7 +945,7 @@ namespace SelteTec {
                     ss = pl.getValue(s++) as string;
                     if (m <= 0) m = 1;
                     if (ss.Length > m) ss = ss.Substring(0, m);
-                    Array.Copy(BiFunc.asciiEncoding.GetBytes(ss), 0, dest, p, ss.Length);
+                    Array.Copy(BiFunc.codePage437.GetBytes(ss), 0, dest, p, ss.Length);
                     p += ss.Length;
                     m -= ss.Length;
 
@@ -1094,7 +1094,7 @@ namespace SelteTec {
                 }
             }
 
-            Statement.rValue.setString(BiFunc.asciiEncoding.GetString(dest));
+            Statement.rValue.setString(BiFunc.codePage437.GetString(dest));
         }
         
         /// <summary>
@@ -1112,7 +1112,7 @@ namespace SelteTec {
 
             // src is a fresh byte array, so the in-place byte swaps below never touch the script's
             // string.
-            byte[] src = BiFunc.asciiEncoding.GetBytes(srcs);
+            byte[] src = BiFunc.codePage437.GetBytes(srcs);
             int fl = fmt.Length;
             int sl = srcs.Length;
             int s = 0;
@@ -1148,7 +1148,7 @@ namespace SelteTec {
                     // If 's' has no count it reads one byte. Otherwise the count is the string
                     // length, not a repeat count.
                     if (m <= 0) m = 1;
-                    tl.append(BiFunc.asciiEncoding.GetString(src, s, m));
+                    tl.append(BiFunc.codePage437.GetString(src, s, m));
                     s += m;
                     m = 0;
                     break;
@@ -1585,7 +1585,7 @@ namespace SelteTec {
 
             // If the first argument is a number, it is an offset in hours and replaces the local
             // offset. For example, 2 gives 7200000 ms.
-            if ((typeID == 1) || (typeID == 2)) {
+            if ((typeID == KW.tInt) || (typeID == KW.tFloat)) {
                 INT2FLOAT1();
                 timeZone = GET_F1() * 3600000.0;
             }
@@ -1620,7 +1620,7 @@ namespace SelteTec {
             double timeZone = getCurTZOffset();
             int typeID = Statement.stack[Statement.sp + 2].typeID;
 
-            if ((typeID == 1) || (typeID == 2)) {
+            if ((typeID == KW.tInt) || (typeID == KW.tFloat)) {
                 INT2FLOAT2();
                 timeZone = GET_F2() * 3600000.0;
             }

@@ -104,22 +104,22 @@ namespace SelteTec
 		            // it required with default 0. For literals, the value is stored exactly as
 		            // passed in.
 		            switch( defToken ){
-					    case 257: // literal string
+					    case KW.T_STRING: // literal string
 		                    paramTypes.Add( 1 );
 		                    paramFlags.Add( (int)ParamFlags.PF_OPTIONAL );
 		                    paramDefaultValues.Add( defVal);
 		                    break;
-					    case 258: // literal integer
+					    case KW.T_INT: // literal integer
 		                    paramTypes.Add( 2 );
 		                    paramFlags.Add( (int)ParamFlags.PF_OPTIONAL );
 		                    paramDefaultValues.Add( defVal );
 		                    break;
-					    case 253: // literal float
+					    case KW.T_FLOAT: // literal float
 		                    paramTypes.Add( 3 );
 		                    paramFlags.Add( (int)ParamFlags.PF_OPTIONAL );
 		                    paramDefaultValues.Add( defVal );
 		                    break;
-					    case 241: // keyword
+					    case KW.T_KEYWORD: // keyword
 		                    // For a keyword, only null counts as a default. It stores 0, because
 		                    // the type code alone stands for the null value.
 		                    if( defVal == (int)KW.Keywords.K_NULL ){

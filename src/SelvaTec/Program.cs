@@ -55,7 +55,7 @@ namespace SelvaTec
 
         static int compileOrLoad(string path)
         {
-            string text = File.ReadAllText(path, BiFunc.asciiEncoding);
+            string text = File.ReadAllText(path, BiFunc.codePage437);
             int main = text.TrimStart().StartsWith("{") ? Statement.load(text) : Compiler.compileMain(path);
             if (main < 0)
                 throw new CompileError(Compiler.ERR_BADSTATEMENT, path, 1);
