@@ -154,7 +154,7 @@ namespace LanreLio {
         /// A control is returned as an opaque resource token. A null control still yields a
         /// resource token whose object is null.
         /// </summary>
-        public static void RETURN(Control c) { Statement.rValue.typeID = KW.TOKEN_RESOURCE; Statement.rValue.extra1 = 0; Statement.rValue.o = c; }
+        public static void RETURN(Control c) { Statement.rValue.typeID = KW.tIntrinsic; Statement.rValue.extra1 = 0; Statement.rValue.o = c; }
 
         public static void addFormRef(Form f) { forms.Add(f); }
 
@@ -294,7 +294,7 @@ namespace LanreLio {
         public static void getAllByNameRecursive(PDList storage, Control c, string nm) {
             foreach (Control c3 in c.Controls) {
                 if (c3.Name.StartsWith(nm)) {
-                    storage.append(c3, KW.TOKEN_RESOURCE);
+                    storage.append(c3, KW.tIntrinsic);
                 } else {
                     getAllByNameRecursive(storage, c3, nm);
                 }
@@ -306,7 +306,7 @@ namespace LanreLio {
             Control c = null;
             // When argument 2 is a form, the search covers only that form. Otherwise every
             // registered form is searched, and the first one containing a match wins.
-            if (Statement.stack[Statement.sp + 2].typeID == KW.TOKEN_RESOURCE && Statement.stack[Statement.sp + 2].o is Form) {
+            if (Statement.stack[Statement.sp + 2].typeID == KW.tIntrinsic && Statement.stack[Statement.sp + 2].o is Form) {
                 c = getByNameRecursive(GET_CTRL2(), nm);
             } else {
                 foreach (Form f in forms) {
@@ -330,7 +330,7 @@ namespace LanreLio {
             PDList pdl = new PDList();
             // The same scoping rule as DOM_getSubElementByName applies. The list is empty when
             // nothing matches.
-            if (Statement.stack[Statement.sp + 2].typeID == KW.TOKEN_RESOURCE && Statement.stack[Statement.sp + 2].o is Form) {
+            if (Statement.stack[Statement.sp + 2].typeID == KW.tIntrinsic && Statement.stack[Statement.sp + 2].o is Form) {
                 Control c = GET_CTRL2();
                 getAllByNameRecursive(pdl, c, nm);
             } else {
@@ -418,7 +418,7 @@ namespace LanreLio {
             // The float in the register is converted in place, so GET_I2 below reads an int. The
             // ranges of SelectedIndex and Value are left to the controls themselves, which throw
             // when out of range.
-            if (r.typeID == KW.TOKEN_CONST_FLOAT) { r.float2Int(); }
+            if (r.typeID == KW.tFloat) { r.float2Int(); }
             if (c is ComboBox) {
                 ComboBox cb = c as ComboBox;
                 int val = GET_I2();
@@ -878,7 +878,7 @@ namespace LanreLio {
             }
 
             // Text mode needs a string column delimiter.
-            if (bytesPerVal == -1 && delimReg.typeID != KW.TOKEN_CONST_STRING) {
+            if (bytesPerVal == -1 && delimReg.typeID != KW.tStr) {
                 Statement.hasError = 297;
                 return;
             }
@@ -1567,7 +1567,7 @@ namespace LanreLio {
             } else if (obj is PDInst) {
                 RETURN(obj as PDInst);
             } else {
-                Statement.rValue.typeID = KW.TOKEN_RESOURCE;
+                Statement.rValue.typeID = KW.tIntrinsic;
                 Statement.rValue.extra1 = 0;
                 Statement.rValue.o = obj;
             }

@@ -23,7 +23,6 @@ public class Fx {
 		FX_ECHO_ENVELOPE,
 		FX_ECHO_PERCUSSION
 	};
-	public const States eState_emptyBuffer = States.FX_DORMANT; // channel idle
 	/// <summary>
 	/// The first value of each queue entry is one of these codes, followed by its arguments.
 	/// Single-letter play codes use the low range; Y codes (see yCodeLookups) use 64 and up.
@@ -384,7 +383,7 @@ public class Fx {
 		qStr = playStr;
 		chanCodeQueues.Clear();
 		for (int i=0; i < MAX_CHANNEL; i++) {
-			chanCodeQueues.Add(new System.Collections.Generic.List<System.Collections.Generic.List<object>>());
+			chanCodeQueues.Add(new List<List<object>>());
 		}
 
 		// Parsing starts on channel 1, not 0, unless a 'Z' code selects another channel.
@@ -439,8 +438,7 @@ public class Fx {
 					postOp1((int)Codes.OP_SET_DURATION, (object)64);
 					break;
 				case 'H':					// HALF
-					// MAX_CHANNEL is 32, which matches the 32 sixty-fourths in a half note.
-					postOp1((int)Codes.OP_SET_DURATION, (object)MAX_CHANNEL);
+					postOp1((int)Codes.OP_SET_DURATION, (object)32);
 					break;
 				case 'Q':					// QUARTER
 					postOp1((int)Codes.OP_SET_DURATION, (object)16);
@@ -619,7 +617,7 @@ public class Fx {
 		}
 		op = yCodeLookups[yCode][0];
 		int op_parms = yCodeLookups[yCode][1];
-		List<object> lParms = new System.Collections.Generic.List<object>();
+		List<object> lParms = new List<object>();
 		lParms.Add(op);
 		while(op_parms-- > 0) {
 			evalStr = getStrColonDelim("");
@@ -826,7 +824,7 @@ public class Fx {
 	/// changing defaultInstrumentSet.
 	/// </summary>
 	public static List<PlayInstrument> copyInstruments(List<PlayInstrument> src) {
-		List<PlayInstrument> ret = new System.Collections.Generic.List<PlayInstrument>();
+		List<PlayInstrument> ret = new List<PlayInstrument>();
 		ret.AddRange(src);
 		return ret;
 	}
@@ -856,8 +854,8 @@ public class Fx {
 
 		// queue vars
 		queuePos = 0;
-		queue = new System.Collections.Generic.List<System.Collections.Generic.List<object>>();
-		queueRep = new System.Collections.Generic.List<System.Collections.Generic.List<object>>();
+		queue = new List<List<object>>();
+		queueRep = new List<List<object>>();
 
 		// fresh start vars
 		coreFreq = 1;
@@ -1912,9 +1910,9 @@ public class Fx {
 	/// makes inst the only instrument.
 	/// </summary>
 	public void setInstrument(PlayInstrument inst, int overrideRange = 0) {
-		if ((int)inst.iFlags == (int)PlayInstrument.Flags.STD_WAVE_TABLE) {
+		if (inst.iFlags == PlayInstrument.Flags.SAMPLES_ONLY) {
 			samples = inst.samples;
-			// STD_WAVE_TABLE keeps the current sustainStart and sampleFreq.
+			// SAMPLES_ONLY keeps the current sustainStart and sampleFreq.
 			sustainLength = samples.Length - sustainStart;
 		}
 		else if (inst.iFlags == PlayInstrument.Flags.FREQ_PROFILE_ONLY) {
@@ -2074,12 +2072,12 @@ public class Fx {
 	public static double tempoPos = 137;
 	public static double tempoBaseMultiplier = 1.0;
 
-	public static List<System.Collections.Generic.List<System.Collections.Generic.List<object>>> chanCodeQueues = new System.Collections.Generic.List<System.Collections.Generic.List<System.Collections.Generic.List<object>>>();
+	public static List<List<List<object>>> chanCodeQueues = new List<List<List<object>>>();
 
-	public static List<Fx> fxEnv = new System.Collections.Generic.List<Fx>();
+	public static List<Fx> fxEnv = new List<Fx>();
 	public static int activeChannel = 0;
 
-	public static System.Collections.Generic.List<System.Collections.Generic.List<object>> mainQueue = new System.Collections.Generic.List<System.Collections.Generic.List<object>>();
+	public static List<List<object>> mainQueue = new List<List<object>>();
 
 	// FOR BACKGROUND PROCESSING
 	public static string repeatReqName = "";

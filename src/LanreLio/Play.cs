@@ -131,8 +131,8 @@ namespace LanreLio {
              defaultNewChannel = playAttributes.getInt("DEFAULT_NEW_CHANNEL", 9);
           }
 
-          //  Initialize 32 virtual channels
-          for (int i = 0; i < 32; i++) Fx.fxEnv.Add(new Fx(i));
+          //  Initialize the virtual channels
+          for (int i = 0; i < Fx.MAX_CHANNEL; i++) Fx.fxEnv.Add(new Fx(i));
 
           soundOn = true;
        }
@@ -163,9 +163,9 @@ namespace LanreLio {
 
           // Only int, float and string values are stored. Any other register type is silently
           // ignored.
-          if (val.typeID == Register.R_INT) { playAttributes.d[key] = val.i; return; }
-          if (val.typeID == Register.R_FLOAT) { playAttributes.d[key] = val.f; return; }
-          if (val.typeID == Register.R_STRING) { playAttributes.d[key] = val.s; return; }
+          if (val.typeID == KW.tInt) { playAttributes.d[key] = val.i; return; }
+          if (val.typeID == KW.tFloat) { playAttributes.d[key] = val.f; return; }
+          if (val.typeID == KW.tStr) { playAttributes.d[key] = val.s; return; }
        }
 
 
@@ -198,10 +198,10 @@ namespace LanreLio {
           int ch =       GET_I1();
           int ch2 =      GET_I2();
 
-          // ch2 of -1 means a single channel. Channels above 31 are skipped rather than indexed.
+          // ch2 of -1 means a single channel. Channels past the last one are skipped rather than indexed.
           if (ch2 == -1) ch2 = ch;
 
-          while (ch <= ch2 && ch < 32) Fx.fxEnv[ch++].stopChannel();
+          while (ch <= ch2 && ch < Fx.MAX_CHANNEL) Fx.fxEnv[ch++].stopChannel();
        }
 
 
@@ -209,18 +209,14 @@ namespace LanreLio {
 
           int chID = GET_I1();
 
-          Int32 flag = 0;
-
-          if ((Fx.fxEnv[chID].eState == Fx.eState_emptyBuffer)) flag = 0; else flag = 1;
-
-          RETURN(flag);
+          RETURN(Fx.fxEnv[chID].eState == Fx.States.FX_DORMANT ? 0 : 1);
        }
 
 
        public static Boolean testIsAnyChannelPlaying() {
 
-          for (int i = 0; i < 32; i++) {
-             if ((Fx.fxEnv[i].eState != Fx.eState_emptyBuffer)) return true;
+          for (int i = 0; i < Fx.MAX_CHANNEL; i++) {
+             if (Fx.fxEnv[i].eState != Fx.States.FX_DORMANT) return true;
           }
           return false;
        }
@@ -240,7 +236,7 @@ namespace LanreLio {
           // -1 asks for a free channel, with defaultNewChannel as the fallback argument.
           if (ch == -1) ch = Fx.getFreeChannel(defaultNewChannel);
 
-          if (inpName.typeID == Register.R_STRING) {
+          if (inpName.typeID == KW.tStr) {
 
              // A name starting with "?" is always sent to the sequence queues, never looked up as
              // a sample.
@@ -249,8 +245,7 @@ namespace LanreLio {
              }
              else if (Fx.namedSamples.ContainsKey(inpName.s)) {
 
-                // The second argument is the sample length divided by Fx.SR. Both operands look
-                // integral, so the division would truncate.
+                // The second argument is the sample's length in seconds.
                 Fx.fxEnv[ch].playNamedSample(inpName.s, Fx.namedSamples[inpName.s].samples.Length / Fx.SR);
              }
              else if (DOMRes.resources.ContainsKey(inpName.s)) {
@@ -271,7 +266,7 @@ namespace LanreLio {
                 Fx.add2Queues(inpName.s, -1, -1);
              }
           }
-          else if (inpName.typeID == Register.R_INT) {
+          else if (inpName.typeID == KW.tInt) {
 
              Fx.fxEnv[ch].percussionNote(inpName.i);
           }
@@ -305,10 +300,10 @@ namespace LanreLio {
           int      ch =      GET_I3();
           int      ch2 =     GET_I4();
 
-          // ch of -1 means all 32 channels. ch2 of -1 means only ch.
+          // ch of -1 means all channels. ch2 of -1 means only ch.
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -386,7 +381,7 @@ namespace LanreLio {
 
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -413,7 +408,7 @@ namespace LanreLio {
 
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -437,7 +432,7 @@ namespace LanreLio {
 
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -468,7 +463,7 @@ namespace LanreLio {
 
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -799,7 +794,7 @@ namespace LanreLio {
 
           if (ch == -1) {
              ch = 0;
-             ch2 = 31;
+             ch2 = Fx.MAX_CHANNEL - 1;
           }
           else if (ch2 == -1) ch2 = ch;
 
@@ -1093,7 +1088,7 @@ namespace LanreLio {
           // MIX ONE ROUND of sound into Mix Buffer
           Fx.zeroizeMixBuf();
 
-          for (int i = 0; i < 32; i++) {
+          for (int i = 0; i < Fx.MAX_CHANNEL; i++) {
              Fx.fxEnv[i].writeFromQueue();
 
              //  If reloadQueueCount = 0, then it's time to reload another chunk of the queue

@@ -32,7 +32,6 @@ namespace LanreLio {
             TREMOLO_RATE    = ( 1 << 16 ),
 
             SAMPLES_ONLY    = 0,
-            STD_WAVE_TABLE  = SAMPLES_ONLY,
             FREQ_PROFILE_ONLY = ( SUSTAIN_START | STORED_CYCLES | FREQ | LOW_FREQ | HIGH_FREQ ),
             STD_ENVELOPE    = ( FREQ_PROFILE_ONLY | AR | DR | RR | SL ),
             /// <summary>

@@ -197,13 +197,13 @@ namespace LanreLio
         public static PDList GET_L1() { return Statement.stack[Statement.sp + 1].asList(); }
         public static PDList GET_L2() { return Statement.stack[Statement.sp + 2].asList(); }
         public static PDDict GET_D1() { return Statement.stack[Statement.sp + 1].asDict(); }
-        public static void INT2FLOAT1() { if (Statement.stack[Statement.sp + 1].typeID == 1) { Statement.stack[Statement.sp + 1].int2Float(); } }
-        public static void INT2FLOAT2() { if (Statement.stack[Statement.sp + 2].typeID == 1) { Statement.stack[Statement.sp + 2].int2Float(); } }
-        public static void INT2FLOAT3() { if (Statement.stack[Statement.sp + 3].typeID == 1) { Statement.stack[Statement.sp + 3].int2Float(); } }
-        public static void INT2FLOAT4() { if (Statement.stack[Statement.sp + 4].typeID == 1) { Statement.stack[Statement.sp + 4].int2Float(); } }
-        public static void INT2FLOAT5() { if (Statement.stack[Statement.sp + 5].typeID == 1) { Statement.stack[Statement.sp + 5].int2Float(); } }
-        public static void INT2FLOAT6() { if (Statement.stack[Statement.sp + 6].typeID == 1) { Statement.stack[Statement.sp + 6].int2Float(); } }
-        public static void INT2FLOAT7() { if (Statement.stack[Statement.sp + 7].typeID == 1) { Statement.stack[Statement.sp + 7].int2Float(); } }
+        public static void INT2FLOAT1() { if (Statement.stack[Statement.sp + 1].typeID == KW.tInt) { Statement.stack[Statement.sp + 1].int2Float(); } }
+        public static void INT2FLOAT2() { if (Statement.stack[Statement.sp + 2].typeID == KW.tInt) { Statement.stack[Statement.sp + 2].int2Float(); } }
+        public static void INT2FLOAT3() { if (Statement.stack[Statement.sp + 3].typeID == KW.tInt) { Statement.stack[Statement.sp + 3].int2Float(); } }
+        public static void INT2FLOAT4() { if (Statement.stack[Statement.sp + 4].typeID == KW.tInt) { Statement.stack[Statement.sp + 4].int2Float(); } }
+        public static void INT2FLOAT5() { if (Statement.stack[Statement.sp + 5].typeID == KW.tInt) { Statement.stack[Statement.sp + 5].int2Float(); } }
+        public static void INT2FLOAT6() { if (Statement.stack[Statement.sp + 6].typeID == KW.tInt) { Statement.stack[Statement.sp + 6].int2Float(); } }
+        public static void INT2FLOAT7() { if (Statement.stack[Statement.sp + 7].typeID == KW.tInt) { Statement.stack[Statement.sp + 7].int2Float(); } }
         public static void RETURN(int i) { Statement.rValue.setInt(i); }
         public static void RETURN(double f) { Statement.rValue.setFloat(f); }
         public static void RETURN(string s) { Statement.rValue.setString(s); }
@@ -686,13 +686,12 @@ namespace LanreLio
 		{
 			string sFlag = GET_S1();
             Register r = GET_R2();
-            // typeID 1 is int, 2 is float and 3 is string, matching INT2FLOAT's test for 1. Other
-            // register types are ignored.
-            if (r.typeID == 1)
+            // Registers other than int, float and string are ignored.
+            if (r.typeID == KW.tInt)
                 canvasAttributes.d[sFlag] = r.i;
-            else if (r.typeID == 2)
+            else if (r.typeID == KW.tFloat)
                 canvasAttributes.d[sFlag] = r.f;
-            else if (r.typeID == 3)
+            else if (r.typeID == KW.tStr)
                 canvasAttributes.d[sFlag] = r.s;
         }
 
@@ -706,9 +705,9 @@ namespace LanreLio
                 return;
             activeDrawList.Clear();
             Register r = GET_R1();
-            // typeID 14 carries a draw list that an earlier endDrawing returned. Passing it back
+            // A host object (KW.tIntrinsic) carries a draw list that an earlier endDrawing returned. Passing it back
             // here replays those items before any new ones.
-            if (r.typeID == 14)
+            if (r.typeID == KW.tIntrinsic)
                 activeDrawList.AddRange((r.o as List<GUIDrawListItem>));
         }
 
@@ -720,7 +719,7 @@ namespace LanreLio
             // the list; if buffers exist, saveBuffers is then set so that they outlive the next
             // render for a later replay.
             int renderEach = GET_I1();
-            Statement.rValue.typeID = 14;
+            Statement.rValue.typeID = KW.tIntrinsic;
             Statement.rValue.o = new List<GUIDrawListItem>(activeDrawList);
             if (renderEach != 0)
             {
@@ -2117,8 +2116,8 @@ namespace LanreLio
 
                             Matrix basic = Matrix.Identity;
 
-                            basic.M41 = (float)0.0;
-                            basic.M42 = (float)0.0;
+                            basic.M41 = 0.0f;
+                            basic.M42 = 0.0f;
                             // The primitive layer is drawn just in front of the last sprite or
                             // text placed before it.
                             basic.M43 = (float)(lastDepth2DZ-0.125);

@@ -12,7 +12,6 @@ namespace SelteTec
     {
         // register type ids
         public const int tNone = 0, tInt = 1, tFloat = 2, tStr = 3, tList = 4, tDict = 5, tInst = 6, tRange = 7, tFile = 8, tIntrinsic = 14;
-        public const int TOKEN_CONST_FLOAT = tFloat, TOKEN_CONST_STRING = tStr, TOKEN_RESOURCE = tIntrinsic;
 
         // token kinds, as FuncDef reads them from argument defaults
         public const int T_STRING = 257, T_INT = 258, T_FLOAT = 253, T_KEYWORD = 241, T_IDENT = 256, T_NEWLINE = 250, T_INDENT = 251, T_DEDENT = 252, T_EOF = 255;

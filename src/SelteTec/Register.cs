@@ -11,7 +11,6 @@ namespace SelteTec
     { // a register is a variant type that can hold a value and it's type, so that objects are of a fixed size while still being loosely typed
 
 
-        public const int R_INT = KW.tInt, R_FLOAT = KW.tFloat, R_STRING = KW.tStr;
         public int typeID; // type of the held value
         public int extra1, extra2, prev, next; // extra data when additional information is needed to resolve the type
         public Object o; // the held value
