@@ -392,7 +392,7 @@ public class Fx {
 			switch(qStr[csr++]) {
 				case 'P':
 					ov = getInt2(50);
-					ov2 = (object)getColon();
+					ov2 = getColon();
 					fx0 = fxEnv[activeChannel];
 					// A higher priority, or an equal priority with a trailing colon, takes the
 					// channel over and discards what it was playing. A lower priority drops the
@@ -435,57 +435,57 @@ public class Fx {
 				case 'W':					// WHOLE
 					// Durations are counted in 64th notes, so whole = 64, half = 32, quarter = 16,
 					// and so on; prepNextNote multiplies the count by T64_DURATION and the tempo.
-					postOp1((int)Codes.OP_SET_DURATION, (object)64);
+					postOp1((int)Codes.OP_SET_DURATION, 64);
 					break;
 				case 'H':					// HALF
-					postOp1((int)Codes.OP_SET_DURATION, (object)32);
+					postOp1((int)Codes.OP_SET_DURATION, 32);
 					break;
 				case 'Q':					// QUARTER
-					postOp1((int)Codes.OP_SET_DURATION, (object)16);
+					postOp1((int)Codes.OP_SET_DURATION, 16);
 					break;
 				case 'I':					// EIGHTH
-					postOp1((int)Codes.OP_SET_DURATION, (object)8);
+					postOp1((int)Codes.OP_SET_DURATION, 8);
 					break;
 				case 'S':					// SIXTEENTH
-					postOp1((int)Codes.OP_SET_DURATION, (object)4);
+					postOp1((int)Codes.OP_SET_DURATION, 4);
 					break;
 				case 'T':					// THIRTYSECOND
-					postOp1((int)Codes.OP_SET_DURATION, (object)2);
+					postOp1((int)Codes.OP_SET_DURATION, 2);
 					break;
 				case 'J':					// SIXTYFOURTH
-					postOp1((int)Codes.OP_SET_DURATION, (object)1);
+					postOp1((int)Codes.OP_SET_DURATION, 1);
 					break;
 
 				// duration modifiers
 				case '.':					// DOTTED
-					postOp1((int)Codes.OP_MOD_DURATION, (object)1.5);
+					postOp1((int)Codes.OP_MOD_DURATION, 1.5);
 					break;
 				case '3':					// TRIPLET
 					// Scales the current duration by one third.
-					postOp1((int)Codes.OP_MOD_DURATION, (object)0.3333333333);
+					postOp1((int)Codes.OP_MOD_DURATION, 0.3333333333);
 					break;
 				case '_':					// TIED!!
-					postOp1((int)Codes.OP_TIE_DURATION, (object)0);
+					postOp1((int)Codes.OP_TIE_DURATION, 0);
 					break;
 
 				// octave modifiers
 				case '+':					// OCTAVE UP
-					postOp1((int)Codes.OP_MOD_OCTAVE, (object)1);
+					postOp1((int)Codes.OP_MOD_OCTAVE, 1);
 					break;
 				case '-':					// OCTAVE DOWN
-					postOp1((int)Codes.OP_MOD_OCTAVE, (object)(-1));
+					postOp1((int)Codes.OP_MOD_OCTAVE, -1);
 					break;
 				case 'O':					// SPECIFIC OCTAVE
 					ov = getInt2(4);
 					postOp1((int)Codes.OP_SET_OCTAVE, ov);
 					break;
 				case '@':					// RESET to OCTAVE 4 and duration
-					postOp1((int)Codes.OP_RESET_OCTAVE_AND_DUR, (object)0);
+					postOp1((int)Codes.OP_RESET_OCTAVE_AND_DUR, 0);
 					break;
 
 				// the end of the line
 				case 'X':					// REST
-					postOp1((int)Codes.OP_POST_REST, (object)0);
+					postOp1((int)Codes.OP_POST_REST, 0);
 					break;
 
 				// the notes
@@ -523,31 +523,31 @@ public class Fx {
 				
 				// percussion
 				case '0':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)0);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 0);
 					break;
 				case '1':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)1);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 1);
 					break;
 				case '2':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)2);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 2);
 					break;
 				case '4':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)4);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 4);
 					break;
 				case '5':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)5);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 5);
 					break;
 				case '6':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)6);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 6);
 					break;
 				case '7':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)7);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 7);
 					break;
 				case '8':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)8);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 8);
 					break;
 				case '9':
-					postOp1((int)Codes.OP_POST_PERCUSSION, (object)9);
+					postOp1((int)Codes.OP_POST_PERCUSSION, 9);
 					break;
 
 				// volume
