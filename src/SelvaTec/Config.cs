@@ -43,8 +43,8 @@ namespace SelvaTec
         public static bool loadINI()
         {
             appFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            iniPath = System.IO.Path.Combine(appFolderPath, "SELVATEC.INI");
-            crashDumpPath = System.IO.Path.Combine(appFolderPath, "selvatec_crash_dump.txt");
+            iniPath = Path.Combine(appFolderPath, "SELVATEC.INI");
+            crashDumpPath = Path.Combine(appFolderPath, "selvatec_crash_dump.txt");
             // a new account may not have the folder yet, and saveINI and the crash dump write there
             Directory.CreateDirectory(appFolderPath);
             if (!File.Exists(iniPath))

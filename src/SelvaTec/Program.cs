@@ -8,7 +8,7 @@ using SelteTec;
 namespace SelvaTec
 {
     /// <summary>
-    /// The program: SelvaTec script runs a script file in a window. The script's main() runs in
+    /// The program: SelvaTec runs a script file in a window. The script's main() runs in
     /// slices on the window's timer, between which the runtime's input, sound and drawing run.
     /// </summary>
     public static class Program
@@ -131,12 +131,12 @@ namespace SelvaTec
             };
             form.MouseDown += (s, e) =>
             {
-                held(e.Button | Control.MouseButtons);
+                recordButtonsHeld(e.Button | Control.MouseButtons);
                 Input.recvMDown = true;
             };
             form.MouseUp += (s, e) =>
             {
-                held(Control.MouseButtons);
+                recordButtonsHeld(Control.MouseButtons);
                 Input.recvMUp = true;
             };
             form.MouseWheel += (s, e) =>
@@ -174,7 +174,7 @@ namespace SelvaTec
         /// Records the buttons held. Under Mono a mouse event's Button holds every button held
         /// then, and on a release Control.MouseButtons holds those still held.
         /// </summary>
-        static void held(MouseButtons b)
+        static void recordButtonsHeld(MouseButtons b)
         {
             for (int i = 0; i < buttons.Length; i++)
                 Input.mDownStatus[i] = (b & buttons[i]) != 0 ? 1 : 0;
