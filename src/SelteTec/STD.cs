@@ -1600,13 +1600,13 @@ namespace SelteTec {
 
         static public void datetime_datetime_utcnow()
         {
-            double timeZone = convertTimeT(DateTime.UtcNow);
+            double now = convertTimeT(DateTime.UtcNow);
 
             // Called only for its first-call side effect of setting dtIndex. The offset it returns
             // is not needed here.
             getCurTZOffset();
 
-            PDInst dt = datetime_from_cnt(timeZone);
+            PDInst dt = datetime_from_cnt(now);
 
             Statement.rValue.setInst(dt);
         }
