@@ -801,7 +801,7 @@ namespace LanreLio {
         public static void loadJSONFromStream(string rName, Stream st, int stLen) {
             byte[] txt = new BinaryReader(st).ReadBytes(stLen);
 
-            // Read as ASCII, so bytes above 127 do not survive.
+            // Read in code page 437, one character per byte.
             object json = JSON.parseJSON(BiFunc.codePage437.GetString(txt));
             if (json == null) { Statement.hasError = KW.ERROR_BAD_JSON_SYNTAX; } else { resources[rName] = json; }
         }

@@ -891,8 +891,8 @@ namespace SelteTec {
         /// <summary>
         /// Turns the items of the list in slot 2 into bytes, following the format in slot 1.
         /// struct_calcsize reads slot 1 as well, so the format must still be there when it is
-        /// called. The buffer gets exactly the calcsize length, and the result is returned as an
-        /// ASCII string.
+        /// called. The buffer gets exactly the calcsize length, and the result is returned as a
+        /// string of one code page 437 character per byte.
         /// </summary>
         static public void struct_packItems()
         {
@@ -1098,7 +1098,7 @@ namespace SelteTec {
         }
         
         /// <summary>
-        /// Reads the ASCII bytes of the string in slot 2 and returns a list of values, one for each
+        /// Reads the code page 437 bytes of the string in slot 2 and returns a list of values, one for each
         /// format item. Unpacking stops when the format ends or the input bytes run out.
         /// </summary>
         static public void struct_unpack()
