@@ -198,7 +198,8 @@ namespace LanreLio {
           int ch =       GET_I1();
           int ch2 =      GET_I2();
 
-          // ch2 of -1 means a single channel. Channels past the last one are skipped rather than indexed.
+          // ch2 of -1 means a single channel. Channels past the last one are skipped rather than
+          // indexed.
           if (ch2 == -1) ch2 = ch;
 
           while (ch <= ch2 && ch < Fx.MAX_CHANNEL) Fx.fxEnv[ch++].stopChannel();
